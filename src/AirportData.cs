@@ -21,6 +21,22 @@ namespace VeldaTor
     }
 
     /// <summary>
+    /// One runway end as stored in the Runways table; Frequency is the ILS frequency (0 if none).
+    /// </summary>
+    public class RunwayData
+    {
+        public int RunwayID;
+        public int AirportID;
+        public string Number;
+        public double Latitude;
+        public double Longitude;
+        public double Altitude;
+        public double Heading;
+        public int Frequency;
+        public double GlideSlope;
+    }
+
+    /// <summary>
     /// Holds the full airport list in memory and answers paged, searchable and sortable requests
     /// from it, while runways and parking are read from the database on each call.
     /// </summary>

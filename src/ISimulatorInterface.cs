@@ -10,7 +10,8 @@ namespace VeldaTor
     public enum LicenseTypes
     {
         Home,
-        Pro
+        Pro,
+        Trial
     }
 
     /// <summary>

@@ -11,6 +11,15 @@ namespace VeldaTor
     using System.Text.RegularExpressions;
 
 
+    /// <summary>
+    /// Indexes of the simulators in IndexedDatabases.
+    /// </summary>
+    public enum SimulatorIndexes
+    {
+        P3D,
+        FSX
+    }
+
     internal class Utilities
     {
         /// <summary>
