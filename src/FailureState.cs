@@ -47,6 +47,32 @@ namespace VeldaTor
         }
 
         /// <summary>
+        /// The X-Plane list; XPlaneInterface maps each name to one of X-Plane's failure datarefs.
+        /// </summary>
+        public void LoadXPlane(int numberOfEngines)
+        {
+            AvailableFailures = new IndexedStringDictionary<FailuresCategory>();
+            AvailableFailures.Add("Systems", new FailuresCategory("Electrical", "Hydraulic", "Pitot", "Static", "Vacuum"));
+            AvailableFailures.Add("Radios", new FailuresCategory("Transponder", "ADF", "NAV1", "NAV2", "COM1", "COM2", "GPS"));
+            AvailableFailures.Add("Instruments", new FailuresCategory("AI", "TC", "VSI", "DG", "ALT", "ASI"));
+            AvailableFailures.Add("Engines", new FailuresCategory());
+            UpdateEngines(numberOfEngines);
+        }
+
+        /// <summary>
+        /// The ELITE list; ELITEv9Interface names each entry "Category/Failure" to the ELITE plugin.
+        /// </summary>
+        public void LoadELITE(int numberOfEngines)
+        {
+            AvailableFailures = new IndexedStringDictionary<FailuresCategory>();
+            AvailableFailures.Add("Systems", new FailuresCategory("Electrical", "Vacuum", "Pitot", "Static", "Flaps", "Gear"));
+            AvailableFailures.Add("Instruments", new FailuresCategory("AI", "DG", "ASI", "ALT", "VSI", "TC", "Compass"));
+            AvailableFailures.Add("Radios", new FailuresCategory("COM1", "COM2", "NAV1", "NAV2", "ADF", "DME", "Transponder"));
+            AvailableFailures.Add("Engines", new FailuresCategory());
+            UpdateEngines(numberOfEngines);
+        }
+
+        /// <summary>
         /// Rebuilds the Engines category with one "Engine #i" per engine, all working.
         /// </summary>
         public void UpdateEngines(int numberOfEngines)

@@ -25,7 +25,7 @@ namespace VeldaTor
         {
             this.parent = parent;
 
-            SetIP(IPAddress.Broadcast);
+            SetIP(IPAddress.Parse(Properties.Settings.Default.ForeFlightAddress));
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace VeldaTor
             udpSocket = new Socket(ipEndPoint.Address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
 
             // Windows refuses sends to the broadcast address unless EnableBroadcast is set.
-            if (ipEndPoint.Address == IPAddress.Broadcast)
+            if (ipEndPoint.Address.Equals(IPAddress.Broadcast))
             {
                 udpSocket.EnableBroadcast = true;
             }

@@ -414,7 +414,7 @@ namespace VeldaTor
                 var botLat = botPos.latitude;
                 var rightLong = endPos.longitude;
 
-                var requestURL = "https://aviationweather.gov/api/data/dataserver?requestType=retrieve&dataSource=metars&hoursBeforeNow=1.25&format=xml&mostRecentForEachStation=constraint&boundingBox=";
+                var requestURL = Properties.Settings.Default.MetarServiceUrl + "?requestType=retrieve&dataSource=metars&hoursBeforeNow=1.25&format=xml&mostRecentForEachStation=constraint&boundingBox=";
                 // The values are formatted under the process culture. Program sets en-US so the
                 // decimal separator is a dot.
                 var bbox = topLat.ToString("F4") + "%2C" + leftLong.ToString("F4") + "%2C" + botLat.ToString("F4") + "%2C" + rightLong.ToString("F4");

@@ -1018,7 +1018,7 @@ namespace VeldaTor
                 bool success = false;
 
                 // Determine selected simulator and create appropriate interface
-                switch (listBoxSimulator.SelectedItem.ToString().Trim())
+                switch (listBoxSimulator.SelectedItem?.ToString().Trim())
                 {
                     case "ELITE":
                         RunningSimulator = "ELITEv9";
@@ -1149,7 +1149,7 @@ namespace VeldaTor
         {
             string doc;
             using (System.Net.WebClient client = new System.Net.WebClient())
-                doc = client.DownloadString("http://updates.example/downloads/version.xml");
+                doc = client.DownloadString(Properties.Settings.Default.UpdateManifestUrl);
 
             url = string.Empty;
             description = string.Empty;

@@ -11,5 +11,32 @@ namespace VeldaTor.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://aviationweather.gov/api/data/dataserver")]
+        public string MetarServiceUrl {
+            get {
+                return ((string)(this["MetarServiceUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://updates.example/downloads/version.xml")]
+        public string UpdateManifestUrl {
+            get {
+                return ((string)(this["UpdateManifestUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("255.255.255.255")]
+        public string ForeFlightAddress {
+            get {
+                return ((string)(this["ForeFlightAddress"]));
+            }
+        }
     }
 }
