@@ -136,7 +136,7 @@ namespace VeldaTor
                 // back by Capacity.
                 if (time > Position) { time -= Capacity; }
 
-                if (time > cyclesAgo) { break; }
+                if (time > Position + cyclesAgo) { break; }
 
                 CurrentApproach = Approaches[i];
             }

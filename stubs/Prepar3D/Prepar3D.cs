@@ -64,7 +64,7 @@ namespace Prepar3D
     static class Program
     {
         const int Port = 51500;
-        const double GroundFeet = 433, MagVar = 16, ZoneHours = 8, Tick = 0.05, Knots = 1.68781, FeetPerMeter = 3.28084;
+        const double GroundFeet = 433, MagVar = 16, ZoneHours = 8, Tick = 1.0 / 30, Knots = 1.68781, FeetPerMeter = 3.28084;
         const double StartLatitude = 47.4447, StartLongitude = -122.3016, StartHeading = 270;
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         static readonly object Gate = new object();
@@ -104,6 +104,7 @@ namespace Prepar3D
                 key.Flush();
             }
             FlightsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Prepar3D v" + Version + " Files");
+            Directory.CreateDirectory(FlightsFolder);
             // Its settings folder, where add-ons put their launch file (exe.xml).
             Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lockheed Martin", "Prepar3D v" + Version));
 
@@ -375,7 +376,6 @@ namespace Prepar3D
                     break;
 
                 case "SAVE":
-                    Directory.CreateDirectory(FlightsFolder);
                     new XElement("SimBase.Document", new XAttribute("Type", "Flights"),
                         new XElement("Title", m[2]), new XElement("Description", m[3]),
                         new XElement("Aircraft", User.Text["TITLE"]), new XElement("Zulu", Zulu.ToString("o", Inv)),
@@ -509,7 +509,7 @@ namespace Prepar3D
             Broadcast("EVT", name, data);
         }
 
-        // Base units: degrees, feet, feet per second, fractions (percent over 100), and as named.
+        // Base units: degrees, feet, feet per second, fractions (percent over 100), MHz, and as named.
         static double Factor(string units)
         {
             switch (units)
@@ -524,6 +524,8 @@ namespace Prepar3D
                     return Knots;
                 case "percent":
                     return 0.01;
+                case "khz":
+                    return 0.001;
                 default:
                     return 1;
             }
@@ -543,7 +545,7 @@ namespace Prepar3D
                     if (name.StartsWith("NAV HAS") || name == "NAV RAW GLIDE SLOPE:1" || name == "NAV LOCALIZER:1")
                         value = ils == null ? 0 : name == "NAV RAW GLIDE SLOPE:1" ? ils.Slope : name == "NAV LOCALIZER:1" ? ils.Course : 1;
                     value = units == "bool" ? (value != 0 ? 1 : 0) : value / Factor(units);
-                    return type == "INT32" ? ((int)value).ToString(Inv) : value.ToString("R", Inv);
+                    return type == "INT32" ? ((int)Math.Round(value)).ToString(Inv) : value.ToString("R", Inv);
                 default:
                     string text;
                     if (name == "NAV IDENT:1")

@@ -146,7 +146,8 @@ static class SimStandIn
                 return;
         }
 
-        File.AppendAllText(Path.Combine(Root, "Log.txt"), string.Join("\t", f) + "\n");
+        if (f[0] != "weather")
+            File.AppendAllText(Path.Combine(Root, "Log.txt"), string.Join("\t", f) + "\n");
         switch (f[0])
         {
             case "pause":

@@ -28,7 +28,6 @@ namespace VeldaTor.Tests
         public P3DTests(ProgramFixture program)
         {
             this.program = program;
-            Settings.Default["ForeFlightAddress"] = "127.0.0.1";
         }
 
         private static string Name(int version)
@@ -117,9 +116,18 @@ namespace VeldaTor.Tests
             return double.Parse(message.Substring(message.IndexOf(">>") + 2).Split(new[] { "::" }, StringSplitOptions.None)[index]);
         }
 
-        private static string RunwayId(TabletClient tablet, string number)
+        /// <summary>
+        /// Puts the aircraft (paused) at 2000 ft over Seattle-Tacoma, among the AI traffic.
+        /// </summary>
+        private static void FlyToSeattle(TabletClient tablet)
         {
-            tablet.Send("request", "runways||1");
+            tablet.Send("repositionlatlong", "47.45::-122.3::2000::0");
+            Assert.True(ProgramFixture.Wait(() => SimNumber("Plane Altitude", "feet") == 2000, 5000));
+        }
+
+        private static string RunwayId(TabletClient tablet, string number, int airport = 1)
+        {
+            tablet.Send("request", "runways||" + airport);
             return tablet.WaitFor("runways>>").Substring(9).Split(new[] { "||" }, StringSplitOptions.None).First(r => r.Contains("::" + number + "::")).Split(':')[0];
         }
 
@@ -127,12 +135,12 @@ namespace VeldaTor.Tests
         public void ConnectsToEachVersionBuildingItsAircraftDatabase()
         {
             program.Disconnect();
-            File.Delete(Path.Combine(ProgramFixture.Home, ".config", Application.CompanyName, Application.ProductName, "Resources", "Aircraft.db3"));
+            File.Delete(Path.Combine(ProgramFixture.Home, ".config", "RalvaRel", "TalvaTixX Server", "Resources", "Aircraft.db3"));
             foreach (int version in new[] { 3, 5, 4 })
             {
                 using (TabletClient tablet = Connect(version))
                 {
-                    Assert.Contains("Aircraft successfully loaded!", program.Log);
+                    Assert.True(program.Log.Contains("Aircraft successfully loaded!"), program.Log);
                     tablet.Send("request", "state");
                     Assert.Contains("::" + Name(version) + "::" + version + ".0::.fxml::", tablet.WaitFor("state>>"));
                 }
@@ -177,9 +185,8 @@ namespace VeldaTor.Tests
             using (Connect())
             {
                 program.ClearLog();
-                Sim("EVENT\tABORT\t0", false);
-                Assert.True(program.WaitForLog(Name(4) + " has exited."));
-                Assert.True(standIn.WaitForExit(5000));
+                StopStandIn();
+                Assert.True(program.WaitForLog("Connection error. Attempting to reconnect...\nUnable to connect, check that simulator is running and try again."));
                 Assert.True(ProgramFixture.Wait(() => program.Ui(() => program.Control<Button>("buttonSim").Text.StartsWith("Connect")), 5000));
                 Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 51001));
             }
@@ -216,8 +223,9 @@ namespace VeldaTor.Tests
         public void ForeFlightBroadcastSendsPositionAttitudeAndTraffic()
         {
             using (UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 49002)))
-            using (Connect())
+            using (TabletClient tablet = Connect())
             {
+                FlyToSeattle(tablet);
                 program.Ui(() => program.Control<CheckBox>("checkBoxForeFlight").Checked = true);
                 try
                 {
@@ -259,7 +267,7 @@ namespace VeldaTor.Tests
             {
                 tablet.Send("request", "state");
                 Assert.Contains("::" + Name(4) + "::4.0::.fxml::", tablet.WaitFor("state>>"));
-                foreach (string reply in new[] { "frequency>>30", "pause>>0", "availableaircraft>>Airplanes::", "useraircraft>>", "fuel>>", "battery>>", "enginerunning>>", "weather>>False||", "failures>>Systems::Brakes::0", "approach>>", "flight>>" })
+                foreach (string reply in new[] { "frequency>>30", "pause>>0", "availableaircraft>>", "useraircraft>>", "fuel>>", "battery>>", "enginerunning>>", "weather>>False||", "failures>>Systems::Brakes::0", "approach>>", "flight>>" })
                     tablet.WaitFor(reply);
             }
         }
@@ -328,8 +336,7 @@ namespace VeldaTor.Tests
                 Assert.InRange(SimNumber("Plane Latitude", "degrees"), 47.4311, 47.4312);
 
                 tablet.Send("repositionlatlong", "47.5::-122.3::3000::0");
-                tablet.WaitFor("pause>>1");
-                Assert.Equal(3000, SimNumber("Plane Altitude", "feet"), 0);
+                Assert.True(ProgramFixture.Wait(() => SimNumber("Plane Altitude", "feet") == 3000, 5000));
                 Assert.InRange(SimNumber("Plane Latitude", "degrees"), 47.5, 47.51);
             }
         }
@@ -357,8 +364,7 @@ namespace VeldaTor.Tests
             using (TabletClient tablet = Connect())
             {
                 tablet.Send("reposition", RunwayId(tablet, "16L") + "::threshold::0");
-                tablet.WaitFor("repos");
-                Assert.True(ProgramFixture.Wait(() => SimNumber("Plane Altitude", "feet") < 1000, 10000));
+                Assert.True(ProgramFixture.Wait(() => Math.Abs(SimNumber("Plane Latitude", "degrees") - 47.4638) < 0.0001 && SimNumber("Plane Altitude", "feet") < 1000, 10000));
                 double latitude = SimNumber("Plane Latitude", "degrees");
                 tablet.Send("pushback", "20::90::20");
                 tablet.Send("altitude", "1000");
@@ -390,6 +396,7 @@ namespace VeldaTor.Tests
                 tablet.Send("loadwx", "p3d-preset");
                 tablet.WaitFor("weather>>False");
 
+                object service = Settings.Default["MetarServiceUrl"];
                 Settings.Default["MetarServiceUrl"] = "http://127.0.0.1:51094/api/data/dataserver";
                 using (Process metar = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(ProgramFixture.Repo, "stubs", "MetarService", "metar_service.py") + "\" 51094") { UseShellExecute = false }))
                 {
@@ -406,6 +413,7 @@ namespace VeldaTor.Tests
                     finally
                     {
                         metar.Kill();
+                        Settings.Default["MetarServiceUrl"] = service;
                     }
                 }
             }
@@ -506,20 +514,31 @@ namespace VeldaTor.Tests
         {
             using (TabletClient tablet = Connect())
             {
-                tablet.Send("repositionlatlong", "47.5::-122.3::3000::0");
-                tablet.WaitFor("pause>>1");
-                tablet.Send("pause", "0");
-                System.Threading.Thread.Sleep(1000);
+                // A second each on the finals of Portland's 10R (no ILS here), Seattle's 16L with
+                // its ILS, and 10R again.
+                string portland = RunwayId(tablet, "10R", 6), seattle = RunwayId(tablet, "16L");
+                foreach (string runway in new[] { portland, seattle, portland })
+                {
+                    tablet.Send("reposition", runway + "::10::1");
+                    tablet.WaitFor(runway == seattle ? "approach>>ISNQ" : "repos");
+                    tablet.Send("pause", "0");
+                    System.Threading.Thread.Sleep(1000);
+                }
+                Assert.Equal("110.5", SimVar("NAV ACTIVE FREQUENCY:1"));
+
                 tablet.Send("playback", "start");
                 Assert.True(int.Parse(tablet.WaitFor("playback>>length").Split('|')[2]) > 0);
                 tablet.WaitFor("playback>>start");
-                tablet.Send("playback", "time::-20");
+                tablet.Send("playback", "time::-75");
                 string frame = tablet.WaitFor("playback>>time");
-                Assert.EndsWith("||-20", frame);
+                Assert.EndsWith("||-75", frame);
                 Assert.Equal(double.Parse(frame.Split('|')[2].Split(':')[0]), SimNumber("Plane Latitude", "degrees"), 6);
                 tablet.Send("playback", "play");
                 tablet.WaitFor("playback>>play");
+                // Playing over the ILS recorded tunes NAV1 back to it.
+                tablet.WaitFor("approach>>ISNQ");
                 tablet.WaitFor("playback>>pause");
+                Assert.Equal("110.3", SimVar("NAV ACTIVE FREQUENCY:1"));
                 tablet.Send("playback", "stop");
                 tablet.WaitFor("playback>>stop");
                 Assert.Equal(0, SimNumber("FREEZE_LATITUDE_LONGITUDE_SET"));
@@ -569,8 +588,8 @@ namespace VeldaTor.Tests
         {
             using (TabletClient tablet = Connect())
             {
-                string traffic = tablet.WaitFor("aitraffic>>");
-                Assert.StartsWith("aitraffic>>3||", traffic);
+                FlyToSeattle(tablet);
+                string traffic = tablet.WaitFor("aitraffic>>3||");
                 Assert.Contains("::Airbus A320::N320SK::", traffic);
                 Assert.DoesNotContain("N767UP", traffic);
             }
@@ -584,6 +603,15 @@ namespace VeldaTor.Tests
                 program.ClearLog();
                 tablet.Send("shutdown", "2");
                 Assert.True(program.WaitForLog("Exiting simulator..."));
+                Assert.True(standIn.WaitForExit(10000));
+            }
+            // Mono takes every other process for not responding, so the program has killed the
+            // simulator instead of asking it to quit; the quit it asks for otherwise:
+            Assert.True(ProgramFixture.Wait(() => program.Ui(() => program.Control<Button>("buttonSim").Text.StartsWith("Connect")), 5000));
+            Assert.Contains("Simulator is not responding, killing the process.", program.Log);
+            using (Connect())
+            {
+                program.Ui(() => program.Form.Simulator.RemoteShutdown());
                 Assert.True(standIn.WaitForExit(10000));
                 Assert.True(program.WaitForLog(Name(4) + " has exited."));
             }

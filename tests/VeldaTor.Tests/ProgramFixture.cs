@@ -32,6 +32,12 @@ namespace VeldaTor.Tests
 
         public ProgramFixture()
         {
+            // Outside addresses point at this machine: the update manifest in stubs/, the weather
+            // service stand-in and loopback for ForeFlight.
+            Properties.Settings.Default["UpdateManifestUrl"] = new Uri(Path.Combine(Repo, "stubs", "update", "older", "version.xml")).AbsoluteUri;
+            Properties.Settings.Default["MetarServiceUrl"] = "http://127.0.0.1:51090/api/data/dataserver";
+            Properties.Settings.Default["ForeFlightAddress"] = "127.0.0.1";
+
             uiThread = new Thread(() => typeof(VeldaTorForm).Assembly.EntryPoint.Invoke(null, null));
             uiThread.SetApartmentState(ApartmentState.STA);
             uiThread.IsBackground = true;

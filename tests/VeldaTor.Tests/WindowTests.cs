@@ -48,6 +48,7 @@ namespace VeldaTor.Tests
         [Fact]
         public void NoSimulatorSelectedIsReported()
         {
+            program.Disconnect();
             program.Ui(() =>
             {
                 program.Control<ListBox>("listBoxSimulator").ClearSelected();

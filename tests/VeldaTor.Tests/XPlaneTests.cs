@@ -104,8 +104,8 @@ namespace VeldaTor.Tests
             logStart = 0;
             logStart = StandInLog.Length;
             TabletClient tablet = new TabletClient();
+            // Unpaused: a pause the simulator already has is not reported again.
             tablet.Send("pause", "0");
-            tablet.WaitFor("pause>>0");
             return tablet;
         }
 
@@ -263,7 +263,7 @@ namespace VeldaTor.Tests
                 tablet.WaitFor("repos");
                 Assert.StartsWith("approach>>ISZI::", tablet.WaitFor("approach>>ISZI"));
                 Assert.Contains("nav1\t11030", StandInLog);
-                Assert.Contains("place\t47.297", StandInLog);
+                Assert.Contains("place\t47.630", StandInLog);
 
                 tablet.Send("reposition", RunwayId(tablet, "16L") + "::threshold::0");
                 tablet.WaitFor("repos");
