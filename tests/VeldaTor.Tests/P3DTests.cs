@@ -66,7 +66,7 @@ namespace VeldaTor.Tests
         /// <summary>
         /// Connects the program to Prepar3D vN unless it already is, and returns a tablet.
         /// </summary>
-        private TabletClient Connect(int version = 4)
+        internal TabletClient Connect(int version = 4)
         {
             bool connected = standIn != null && !standIn.HasExited && standInVersion == version && program.Ui(() =>
                 program.Form.Simulator is Preparedv3Interface && program.Form.Simulator.SimulatorName == Name(version) &&
@@ -242,6 +242,14 @@ namespace VeldaTor.Tests
                 {
                     program.Ui(() => program.Control<CheckBox>("checkBoxForeFlight").Checked = false);
                 }
+
+                // Cleared, the box stops the broadcast.
+                System.Threading.Thread.Sleep(300);
+                IPEndPoint sender = null;
+                while (listener.Available > 0)
+                    listener.Receive(ref sender);
+                System.Threading.Thread.Sleep(500);
+                Assert.Equal(0, listener.Available);
             }
         }
 
@@ -257,6 +265,12 @@ namespace VeldaTor.Tests
                 reply.Client.ReceiveTimeout = 5000;
                 IPEndPoint from = null;
                 Assert.EndsWith("::" + program.Form.ServerVersion + "::2", Encoding.ASCII.GetString(reply.Receive(ref from)));
+
+                // An outdated client gets no reply, only a line in the log.
+                data = Encoding.ASCII.GetBytes("Elite596").Concat(BitConverter.GetBytes(0x010100)).ToArray();
+                request.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, 51000));
+                Assert.True(program.WaitForLog("Received request from outdated version 1.1.0 of TalvaTixX app."));
+                Assert.Equal(0, reply.Available);
             }
         }
 
