@@ -383,7 +383,7 @@ namespace VeldaTor
             {
                 string metarName;
                 List<byte> metar = GetLiveMetar(out metarName);
-                parent.BeginInvoke(new Action(() =>
+                Post(() =>
                 {
                     if (metar != null)
                     {
@@ -398,7 +398,7 @@ namespace VeldaTor
                     }
                     NearestMetar = metarName;
                     parent.SendWeather(null);
-                }));
+                });
             }
             else
             {
@@ -723,7 +723,7 @@ namespace VeldaTor
                 while ((line = reader.ReadLine()) != null)
                 {
                     string[] fields = line.Split('\t');
-                    parent.BeginInvoke(new Action(() => Dispatch(fields)));
+                    Post(() => Dispatch(fields));
                 }
             }
             catch (IOException)
@@ -734,7 +734,7 @@ namespace VeldaTor
             }
             if (!ShuttingDown)
             {
-                parent.BeginInvoke(new Action(OnQuit));
+                Post(OnQuit);
             }
         }
 
@@ -863,7 +863,7 @@ namespace VeldaTor
 
         private void CheckForLoading(object sender, ElapsedEventArgs e)
         {
-            parent.BeginInvoke(new Action(() =>
+            Post(() =>
             {
                 if (!IsUpdating)
                 {
@@ -874,7 +874,7 @@ namespace VeldaTor
                         PausePlayback(null);
                     }
                 }
-            }));
+            });
         }
 
         private void UpdateCondition(object sender, ElapsedEventArgs e)
@@ -916,7 +916,7 @@ namespace VeldaTor
                 }
                 if (PushingBack || PlaybackRunning)
                 {
-                    parent.BeginInvoke(new Action(() =>
+                    Post(() =>
                     {
                         if (PushingBack)
                         {
@@ -926,7 +926,7 @@ namespace VeldaTor
                         {
                             UpdatePlayback(FlightDataFrequency);
                         }
-                    }));
+                    });
                 }
             }
         }
@@ -1177,6 +1177,20 @@ namespace VeldaTor
         }
 
         /// <summary>
+        /// Runs an action on the form's thread; once the form has closed there is no one to tell.
+        /// </summary>
+        private void Post(Action action)
+        {
+            try
+            {
+                parent.BeginInvoke(action);
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
+
+        /// <summary>
         /// Output is marshalled to the form's thread and skipped until the form has a window handle.
         /// </summary>
         protected void Print(string text)
@@ -1185,7 +1199,7 @@ namespace VeldaTor
             {
                 if (parent.InvokeRequired)
                 {
-                    parent.BeginInvoke(new Action(() => parent.AppendToOutput(text)));
+                    Post(() => parent.AppendToOutput(text));
                 }
                 else
                 {

@@ -1,7 +1,7 @@
 // Stand-in for X-Plane 10/11 running the program's TalvaTixX plugin (built as X-Plane.exe) and,
 // built with the symbol ELITE as PROP.exe, for ELITE v9 running its TalvaTixX plugin. It replaces
 // the simulator with its plugin for XPlaneInterface and ELITEv9Interface: it listens on 127.0.0.1
-// (X-Plane 51600, ELITE 51700), speaks the line protocol of PROTOCOL.md, keeps one aircraft's state
+// (X-Plane 51600, ELITE 51700), speaks the plugin protocol of the README, keeps one aircraft's state
 // in a plain simulation (position, speed, engines, fuel, battery, failures, NAV1, time, weather,
 // pause), applies what it is sent and reports it back. Aircraft and ILS data come from its
 // installation folder (this program's folder); every command it applies goes to Log.txt there.

@@ -15,7 +15,7 @@ namespace VeldaTor.Tests
 {
     /// <summary>
     /// The jobs X-Plane and ELITE share, run through the program on a simulator stand-in (see
-    /// stubs/XPlane/PROTOCOL.md): each family's test class derives from this one.
+    /// the README): each family's test class derives from this one.
     /// </summary>
     public abstract class PluginSimulatorTests
     {
@@ -80,7 +80,7 @@ namespace VeldaTor.Tests
             if (StandIns.TryGetValue(Exe, out process) && !process.HasExited)
             {
                 process.Kill();
-                process.WaitForExit();
+                process.WaitForExit(10000);
             }
         }
 
@@ -104,8 +104,10 @@ namespace VeldaTor.Tests
             logStart = 0;
             logStart = StandInLog.Length;
             TabletClient tablet = new TabletClient();
-            // Unpaused: a pause the simulator already has is not reported again.
+            // Unpaused (a pause the simulator already has is not reported again) and flying.
             tablet.Send("pause", "0");
+            tablet.WaitFor("flight>>");
+            tablet.Clear();
             return tablet;
         }
 
@@ -284,13 +286,14 @@ namespace VeldaTor.Tests
                 tablet.Send("altitude", "3000");
                 tablet.Send("airspeed", "120");
                 tablet.Send("heading", "90");
+                tablet.WaitFor("pause>>1");
                 tablet.Send("pause", "0");
-                tablet.WaitFor("pause>>0");
-                tablet.Clear();
-                string frame = tablet.WaitFor("flight>>");
-                Assert.InRange(Field(frame, 2), 3000, 3010);
-                Assert.InRange(Field(frame, 6), 1.56, 1.58);
-                Assert.Equal(120, Field(frame, 7));
+                // Altitude (ft), magnetic heading (rad) and true airspeed of a frame.
+                Assert.True(ProgramFixture.Wait(() =>
+                {
+                    string frame = tablet.WaitFor("flight>>");
+                    return Math.Abs(Field(frame, 2) - 3005) < 5 && Math.Abs(Field(frame, 6) - Math.PI / 2) < 0.01 && Field(frame, 7) == 120;
+                }, 5000));
             }
         }
 
@@ -300,7 +303,7 @@ namespace VeldaTor.Tests
             using (TabletClient tablet = Connect())
             {
                 tablet.Send("reposition", RunwayId(tablet, "16L") + "::threshold::0");
-                tablet.WaitFor("repos");
+                Assert.True(ProgramFixture.Wait(() => StandInLog.Contains("altitude\t430"), 5000));
                 tablet.Send("pushback", "10::45::10");
                 tablet.Send("altitude", "1000");
                 tablet.WaitFor("updating>>active");
@@ -590,6 +593,7 @@ namespace VeldaTor.Tests
         {
             using (Connect())
             {
+                program.ClearLog();
                 program.Ui(() => program.Form.Simulator.RemoteShutdown());
                 Assert.True(program.WaitForLog("X-Plane 11 has exited."));
                 Assert.EndsWith("quit\n", StandInLog);
