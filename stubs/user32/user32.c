@@ -1,4 +1,4 @@
-/* Stand-in for the four user32 functions NativeMethods imports, built by the build as
+/* Stand-in for the five user32 functions NativeMethods imports, built by the build as
  * libuser32.so next to VeldaTor.exe so that Mono finds it. There is no Windows message system
  * here: messages are registered per process (a name always gets the same number), a posted
  * message is not delivered to other processes, and window state calls do nothing. */
