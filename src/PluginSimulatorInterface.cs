@@ -357,24 +357,33 @@ namespace VeldaTor
             {
                 string metarName;
                 List<byte> metar = GetLiveMetar(out metarName);
-                if (metar != null)
+                if (ApplyLiveMetar(metar, metarName))
                 {
-                    Send("weather", Convert.ToBase64String(metar.ToArray()));
-
                     // Live weather is refreshed every 10 minutes.
                     WeatherTimer = new System.Timers.Timer(600000.0);
                     WeatherTimer.Elapsed += UpdateLiveWeather;
                     WeatherTimer.Enabled = true;
                 }
-                else
-                {
-                    UsingLiveWeather = false;
-                    Print("Unable to download METAR data. Weather service may be temporarily down, please try again in a little while.");
-                    parent.SendMetarFail(null);
-                }
-                NearestMetar = metarName;
             }
             parent.SendWeather(null);
+        }
+
+        /// <summary>
+        /// Sends a downloaded METAR to the simulator; a failed download switches live weather off
+        /// and tells the clients.
+        /// </summary>
+        private bool ApplyLiveMetar(List<byte> metar, string metarName)
+        {
+            NearestMetar = metarName;
+            if (metar != null)
+            {
+                Send("weather", Convert.ToBase64String(metar.ToArray()));
+                return true;
+            }
+            UsingLiveWeather = false;
+            Print("Unable to download METAR data. Weather service may be temporarily down, please try again in a little while.");
+            parent.SendMetarFail(null);
+            return false;
         }
 
         private void UpdateLiveWeather(object sender, ElapsedEventArgs e)
@@ -385,18 +394,10 @@ namespace VeldaTor
                 List<byte> metar = GetLiveMetar(out metarName);
                 Post(() =>
                 {
-                    if (metar != null)
-                    {
-                        Send("weather", Convert.ToBase64String(metar.ToArray()));
-                    }
-                    else
+                    if (!ApplyLiveMetar(metar, metarName))
                     {
                         WeatherTimer.Enabled = false;
-                        UsingLiveWeather = false;
-                        Print("Unable to download METAR data. Weather service may be temporarily down, please try again in a little while.");
-                        parent.SendMetarFail(null);
                     }
-                    NearestMetar = metarName;
                     parent.SendWeather(null);
                 });
             }
