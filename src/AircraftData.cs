@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 using LockheedMartin.Prepar3D.SimConnect;
@@ -66,20 +67,20 @@ namespace VeldaTor
             buf.Append(ident + q);
             buf.Append(Id.ToString() + q);
 
-            // The numbers use the current culture, so with a comma decimal separator the
-            // comma-separated fields would shift.
-            buf.Append(Latitude.ToString("F5") + q);
-            buf.Append(Longitude.ToString("F5") + q);
-            buf.Append(Altitude.ToString("F1") + q); // Specify for correct alt
-            buf.Append(VerticalVelocity.ToString("F1") + q); // w/sign
+            // The numbers use the invariant culture, so a comma decimal separator never shifts
+            // the comma-separated fields.
+            buf.Append(Latitude.ToString("F5", CultureInfo.InvariantCulture) + q);
+            buf.Append(Longitude.ToString("F5", CultureInfo.InvariantCulture) + q);
+            buf.Append(Altitude.ToString("F1", CultureInfo.InvariantCulture) + q); // Specify for correct alt
+            buf.Append(VerticalVelocity.ToString("F1", CultureInfo.InvariantCulture) + q); // w/sign
             // The aircraft counts as airborne only when it is more than 10 units above the ground.
             // Exactly 10 counts as ground.
             buf.Append((Altitude - GroundAltitude > 10.0 ? 1 : 0) + q); // 1 = air, 0 = ground
 
             // HeadingTrue is held in radians and sent in degrees. For example, 1.5708 becomes
             // "90.00".
-            buf.Append(Utilities.RadiansToDegrees(HeadingTrue).ToString("F2") + q); // 90.00
-            buf.Append(AirSpeedTrue.ToString("F1") + q); // KTAS
+            buf.Append(Utilities.RadiansToDegrees(HeadingTrue).ToString("F2", CultureInfo.InvariantCulture) + q); // 90.00
+            buf.Append(AirSpeedTrue.ToString("F1", CultureInfo.InvariantCulture) + q); // KTAS
             buf.Append(TailNumber); // Tail number, call sign, or flight number
 
             return buf.ToString();

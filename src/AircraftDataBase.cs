@@ -548,15 +548,15 @@ namespace VeldaTor
                     // non-empty here, so indexing the first and last character is valid. A
                     // single-character quote value becomes empty.
                     if ('"' == aircraft[0] && '"' == aircraft[aircraft.Length - 1] || '\'' == aircraft[0] && '\'' == aircraft[aircraft.Length - 1])
-                        aircraft = aircraft.Substring(1, aircraft.Length - 2);
+                        aircraft = aircraft.Substring(1, Math.Max(0, aircraft.Length - 2));
 
                     if ('"' == title[0] && '"' == title[title.Length - 1] || '\'' == title[0] && '\'' == title[title.Length - 1])
-                        title = title.Substring(1, title.Length - 2);
+                        title = title.Substring(1, Math.Max(0, title.Length - 2));
 
                     if (!String.IsNullOrWhiteSpace(produced))
                     {
                         if ('"' == produced[0] && '"' == produced[produced.Length - 1] || '\'' == produced[0] && '\'' == produced[produced.Length - 1])
-                            produced = produced.Substring(1, produced.Length - 2);
+                            produced = produced.Substring(1, Math.Max(0, produced.Length - 2));
                     }
 
                     AircraftData aData;
@@ -1021,15 +1021,16 @@ namespace VeldaTor
                 for (int i = 0; i < read.Count(); i++)
                 {
                     String[] separator = { ";" };
-                    // Empty fields are removed. A line with fewer than two non-empty parts throws
-                    // on parts[1], and that fails the whole load.
+                    // Blank lines are skipped and empty fields are removed. A line with fewer than
+                    // two non-empty parts throws on parts[1], and that fails the whole load.
+                    if (String.IsNullOrWhiteSpace(read[i]))
+                        continue;
                     String[] parts =  read[i].Split(separator, StringSplitOptions.RemoveEmptyEntries);
-                    String model = parts[0];
+                    String model = parts[0].Trim();
                     
 
-                    // The match is on the untrimmed model text, while stored models are trimmed. A
-                    // model written with surrounding spaces therefore starts a new entry instead
-                    // of joining the existing one.
+                    // The match is on the trimmed model text, as stored, so a model written with
+                    // surrounding spaces joins the existing entry.
                     int index = allData.FindIndex(ac => ac.Model.Equals(model));
                     if (-1 == index)
                     {
@@ -1292,11 +1293,11 @@ namespace VeldaTor
 
             if (isPiston)
             {
-                if (0 < minN1)
+                if (0 < minN1 || 0 > minN2)
                 {
                     aircraft.UseN1 = 1;
-                    // Rounds up and narrows to a byte. For example, 12.3 becomes 13. A value of 0
-                    // on the fallback side gives 0.
+                    // Rounds up and narrows to a byte. For example, 12.3 becomes 13. A side still
+                    // at -1 (not found) is never used, so a found 0 gives 0.
                     aircraft.StartPercent = (byte)Math.Ceiling(minN1);
                 }
                 else
@@ -1307,7 +1308,7 @@ namespace VeldaTor
             }
             else
             {
-                if (0 < minN2)
+                if (0 < minN2 || 0 > minN1)
                 {
                     aircraft.UseN1 = 0;
                     aircraft.StartPercent = (byte)Math.Ceiling(minN2);

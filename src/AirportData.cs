@@ -50,16 +50,17 @@ namespace VeldaTor
 
         /// <summary>
         /// Static so the static runway lookups share the connection opened by the most recent
-        /// instance; a new instance replaces it for all callers.
+        /// instance; a new instance closes it and replaces it for all callers.
         /// </summary>
         private static SQLiteConnection DataConnection;
 
         private List<AirportData> Airports = new List<AirportData>();
         /// <summary>
-        /// Used as a lock around the list: each reader or sorter waits for it to be set, resets it,
-        /// and sets it again when done, so paging and searching never see a half-replaced list.
+        /// Used as a lock around the list: each reader or sorter takes the signal (an auto-reset
+        /// event lets only one waiter through) and sets it again when done, so paging and
+        /// searching never see a half-replaced list.
         /// </summary>
-        private ManualResetEvent IsSorting = new ManualResetEvent(true);
+        private AutoResetEvent IsSorting = new AutoResetEvent(true);
 
         /// <summary>
         /// Fixed when the list is loaded; sorting reorders the list but never changes its length,
@@ -94,10 +95,11 @@ namespace VeldaTor
                 dataLocation = Path.GetDirectoryName(Application.ExecutablePath) + "\\Resources\\XPLNAirportData.db3";
 
             // open connection to that file
+            DataConnection?.Close();
             DataConnection = new SQLiteConnection("data source = " + dataLocation + "; Password = YOUR_DB_PASSWORD");
 
-            // The connection stays open for the life of the program and all queries below depend
-            // on it.
+            // The connection stays open until the next instance replaces it, and all queries
+            // below depend on it.
             DataConnection.Open();
 
             // Airports are loaded once, in ICAO order ignoring case, so the first page matches an

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -82,13 +83,13 @@ namespace VeldaTor
             System.Text.StringBuilder message = new System.Text.StringBuilder();
 
             message.Append(DeviceName + delimeter);
-            message.Append(Longitude.ToString("F5") + delimeter);
-            message.Append(Latitude.ToString("F5") + delimeter);
+            message.Append(Longitude.ToString("F5", CultureInfo.InvariantCulture) + delimeter);
+            message.Append(Latitude.ToString("F5", CultureInfo.InvariantCulture) + delimeter);
             // Altitude is held in feet and the sentence wants meters.
-            message.Append(Utilities.FeetToMeters(Altitude).ToString("F1") + delimeter);
-            message.Append(TrueTrack.ToString("F3") + delimeter);
+            message.Append(Utilities.FeetToMeters(Altitude).ToString("F1", CultureInfo.InvariantCulture) + delimeter);
+            message.Append(TrueTrack.ToString("F3", CultureInfo.InvariantCulture) + delimeter);
             // Ground speed is sent as stored, so it must already be in meters per second.
-            message.Append(GroundSpeed.ToString("F1"));
+            message.Append(GroundSpeed.ToString("F1", CultureInfo.InvariantCulture));
 
             return message.ToString();
         }
@@ -114,9 +115,9 @@ namespace VeldaTor
             message.Append(DeviceName + delimeter);
             // Heading, pitch and roll are held in radians here and XATT wants degrees; HeadingTrue
             // in ToMessage is sent unconverted.
-            message.Append(Utilities.RadiansToDegrees(HeadingTrue).ToString("F2") + delimeter);
-            message.Append(Utilities.RadiansToDegrees(Pitch).ToString("F1") + delimeter);
-            message.Append(Utilities.RadiansToDegrees(Roll).ToString("F1"));
+            message.Append(Utilities.RadiansToDegrees(HeadingTrue).ToString("F2", CultureInfo.InvariantCulture) + delimeter);
+            message.Append(Utilities.RadiansToDegrees(Pitch).ToString("F1", CultureInfo.InvariantCulture) + delimeter);
+            message.Append(Utilities.RadiansToDegrees(Roll).ToString("F1", CultureInfo.InvariantCulture));
 
             return message.ToString();
         }

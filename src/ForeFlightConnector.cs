@@ -62,8 +62,7 @@ namespace VeldaTor
             }
             catch (Exception e)
             {
-                udpSocket.Shutdown(SocketShutdown.Both);
-                udpSocket.Dispose();
+                SetIP(ipEndPoint.Address);
                 PrintMessage("ForeFlight Send Error: " + e.Message + "\n\n");
             }
         }

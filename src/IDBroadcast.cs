@@ -68,12 +68,17 @@ namespace VeldaTor
                         Socket ListenerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                         ListenerSocket.DontFragment = true;
                         ListenerSocket.SendTo(Identifier, _RemoteIpEndPoint);
+                        ListenerSocket.Close();
                     }
                     else // outdated version of the app
                         parent.BeginInvoke(new Action(() => { parent.AppendToOutput("Received request from outdated version " + outdatedVersion + " of TalvaTixX app. Please update to the latest version."); }));
                 }
             }
-            catch { }
+            catch (Exception e)
+            {
+                if (!shutdown)
+                    parent.BeginInvoke(new Action(() => { parent.AppendToOutput("Discovery Error: " + e.Message); }));
+            }
         }
 
         /// <summary>

@@ -108,10 +108,8 @@ namespace VeldaTor
                         {
                             current.DetermineCloudTop(next.CloudBase, 2000);
                             current.CoverageIndex = coverage;
-                            // The layer at i is removed, so the merged values only survive through
-                            // the entry that later takes that index; the cloud-top update is
-                            // applied to the removed object.
-                            clouds.RemoveAt(i);
+                            // The upper layer, now part of the one at i, is removed.
+                            clouds.RemoveAt(i + 1);
                             i--;
                         }
                         else
@@ -277,7 +275,7 @@ namespace VeldaTor
                         {
                             current.DetermineCloudTop(next.CloudBase, 500);
                             current.CoverageIndex = coverage;
-                            clouds.RemoveAt(i);
+                            clouds.RemoveAt(i + 1);
                             i--;
                         }
                         else
@@ -421,6 +419,7 @@ namespace VeldaTor
 
                 var request = requestURL + bbox;
                 string result = client.DownloadString(request);
+                client.Dispose();
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(result);
                 var metars = doc.DocumentElement.SelectNodes("data/METAR");
@@ -469,14 +468,14 @@ namespace VeldaTor
 
         /// <summary>
         /// Maps the weather string to an ELITE intensity. Thunderstorm gives 30/60/90 for
-        /// light/normal/heavy. Low visibility (under 3 m after conversion) adds 10, and
+        /// light/normal/heavy. Low visibility (under 3 statute miles) adds 10, and
         /// obscurations such as fog or haze instead subtract 10 (thunderstorm excluded). For
         /// example, "-RA BR" gives 75 - 15 - 10 = 50. Type is 1 for liquid, 2 for snow or grains,
         /// and 0 with value 0 when none match.
         /// </summary>
         private static byte ProcessELITEWX(double visibility, string wxString, out byte precType, out int mightIce)
         {
-            int addlData = 3 > visibility ? 10 : 0;
+            int addlData = Utilities.StatueMilesToMeters(3) > visibility ? 10 : 0;
             var iceRegex = new Regex("(FZ)|(SH)|(TS)|(DZ)|(RA)|(GR)|(GS)|(IC)|(PL)|(SG)|(SN)");
             mightIce = iceRegex.Match(wxString).Success ? 1 : 0;
             if (wxString.Contains("TS"))
@@ -550,7 +549,7 @@ namespace VeldaTor
         /// </summary>
         private static byte ProcessWX(double visibility, string wxString, out byte isStorm, out int mightIce)
         {
-            int addlData = 3 > visibility ? 10 : 0;
+            int addlData = Utilities.StatueMilesToMeters(3) > visibility ? 10 : 0;
             var iceRegex = new Regex("(FZ)|(SH)|(TS)|(DZ)|(RA)|(GR)|(GS)|(IC)|(PL)|(SG)|(SN)");
             mightIce = iceRegex.Match(wxString).Success ? 1 : 0;
             if (wxString.Contains("TS"))

@@ -401,6 +401,8 @@ namespace VeldaTor
 
         public void Start()
         {
+            // A reconnect after a connection error starts again from a closed connection.
+            ShuttingDown = false;
             try
             {
                 simConnect = new SimConnect("TalvaTixX", this.Handle, WM_USER_SIMCONNECT, null, 0U);
@@ -1015,6 +1017,7 @@ namespace VeldaTor
 
                     // Live weather is refreshed every 600000 ms (10 minutes). If the download
                     // fails, live weather is switched back off and clients are told.
+                    WeatherTimer?.Dispose();
                     WeatherTimer = new System.Timers.Timer(600000.0);
                     WeatherTimer.Elapsed += UpdateLiveWeather;
                     WeatherTimer.Enabled = true;
@@ -1748,14 +1751,14 @@ namespace VeldaTor
                         trafficData.RelativeAltitude = trafficData.Altitude - CurrentData.Altitude;
                         // Each nearby aircraft is reported one at a time. The batch is sent and
                         // reset when the last entry of the reply arrives (entry number equals
-                        // out-of). Entries for the user aircraft are skipped, including for this
+                        // out-of). Entries for the user aircraft are skipped, but not for this
                         // end-of-batch check.
                         parent.UpdateTraffic(trafficData);
-                        if (data.dwentrynumber == data.dwoutof)
-                        {
-                            parent.SendTraffic(null);
-                            parent.UpdateTraffic(null);
-                        }
+                    }
+                    if (data.dwentrynumber == data.dwoutof)
+                    {
+                        parent.SendTraffic(null);
+                        parent.UpdateTraffic(null);
                     }
                     return;
                 }
@@ -1824,12 +1827,13 @@ namespace VeldaTor
             }
 
             // Only SIMSTATE, SIMSTART and SIMSTOP reach this point; every other case returns
-            // above. The condition timer and sampling thread are created only on the first start.
-            // Later starts reuse them.
+            // above. The condition timer and sampling thread are created on the first start and
+            // again after a closed connection stopped the sampling; later starts reuse them.
             if (simRunning)
             {
-                if (null == ConditionTimer)
+                if (null == ConditionTimer || !ShouldFly)
                 {
+                    ConditionTimer?.Dispose();
                     ConditionTimer = new System.Timers.Timer(1000.0);
                     ConditionTimer.Elapsed += UpdateCondition;
                     ConditionTimer.AutoReset = true;
@@ -1842,8 +1846,8 @@ namespace VeldaTor
                 // aircraft is placed, then an approach poll is scheduled two seconds later.
                 if (Repositioning)
                 {
-                    Repositioning = false;
                     ChangeAltitude(RequestedAltitude, null);
+                    Repositioning = false;
                     timer = new System.Timers.Timer(2000.0);
                     timer.AutoReset = false;
                     timer.Elapsed += UpdateApproach;
@@ -1988,7 +1992,9 @@ namespace VeldaTor
 
         private void UpdateApproach(object sender, ElapsedEventArgs e)
         {
-            simConnect.RequestDataOnSimObjectType(DATA_REQUESTS.APPROACH, DEFINITIONS.ApproachStruct, 0U, SIMCONNECT_SIMOBJECT_TYPE.USER);
+            // Timer callbacks run on pool threads, so the request is posted to the form's thread.
+            if ((simConnect != null) && !ShuttingDown)
+                BeginInvoke(new Action(() => simConnect?.RequestDataOnSimObjectType(DATA_REQUESTS.APPROACH, DEFINITIONS.ApproachStruct, 0U, SIMCONNECT_SIMOBJECT_TYPE.USER)));
         }
 
         private void UpdateLiveWeather(object sender, ElapsedEventArgs e)

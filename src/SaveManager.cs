@@ -9,10 +9,10 @@ namespace VeldaTor
     class SaveManager
     {
         /// <summary>
-        /// Save files are grouped per simulator and named after the save; write errors, including a
-        /// name with invalid path characters, are dropped quietly.
+        /// Save files are grouped per simulator and named after the save; returns false when the
+        /// file cannot be written, including a name with invalid path characters.
         /// </summary>
-        public static void Save(string simulator, string name, bool liveWeather, WeatherState weather, FailureState failures)
+        public static bool Save(string simulator, string name, bool liveWeather, WeatherState weather, FailureState failures)
         {
             string userAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\" +
                 Application.CompanyName + @"\" +
@@ -38,8 +38,9 @@ namespace VeldaTor
                     var serializer = new DataContractSerializer(typeof(SaveData));
                     serializer.WriteObject(writer, data);
                 }
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         /// <summary>

@@ -335,7 +335,7 @@ namespace VeldaTor
             var delta = Math.Pow(Math.E, -elevation / (kelvin * 29.263));
 
             double result;
-            result = Math.Round(hpa * 0.02953, 2);
+            result = Math.Round(hpa / delta * 0.02953, 2);
             return result;
         }
 

@@ -603,7 +603,8 @@ namespace VeldaTor
                 builder.Append(runway.Frequency.ToString() + ItemDelimiter[0]);
             }
 
-            builder.Remove(builder.Length - ItemDelimiter[0].Length, ItemDelimiter[0].Length);
+            if (0 < data.Count)
+                builder.Remove(builder.Length - ItemDelimiter[0].Length, ItemDelimiter[0].Length);
             Server.Send(builder.ToString(), client);
         }
 
@@ -616,7 +617,8 @@ namespace VeldaTor
             {
                 builder.Append(entry + ItemDelimiter[0]);
             }
-            builder.Remove(builder.Length - 2, 2);
+            if (0 < saveInfo.Count)
+                builder.Remove(builder.Length - 2, 2);
             Server.Send(builder.ToString(), client);
         }
 
@@ -632,7 +634,8 @@ namespace VeldaTor
                     builder.Append(entry.Name + ItemDelimiter[0]);
                 }
             }
-            builder.Remove(builder.Length - 2, 2);
+            if (0 < WeatherPresets?.Count)
+                builder.Remove(builder.Length - 2, 2);
 
             Server.Send(builder.ToString(), client);
         }
@@ -748,6 +751,8 @@ namespace VeldaTor
 
         public void LoadWeatherPreset(string name, Client client)
         {
+            // A fresh copy of the presets, so offsetting the layers never changes a cached preset.
+            LoadWeatherPresetList();
             WeatherPresetData preset = WeatherPresets.Exists(x => x.Name.Equals(name)) ? WeatherPresets.Find(x => x.Name.Equals(name)) : null;
 
             if (preset != null)
@@ -781,17 +786,18 @@ namespace VeldaTor
         public void SaveFlight(string name, Client client)
         {
             bool isValidFilename = Utilities.ValidateFileName(name);
+            bool saved = false;
             if (isValidFilename)
             {
                 // Save flight state to server save location
-                SaveManager.Save(RunningSimulator, name, Simulator.UsingLiveWeather, Weather, Simulator.Failures);
+                saved = SaveManager.Save(RunningSimulator, name, Simulator.UsingLiveWeather, Weather, Simulator.Failures);
 
                 // Save flight on Simulator
                 Simulator.SaveFlight(name, client);
             }
 
             // Notify client of result of save
-            string message = "filename>>" + isValidFilename;
+            string message = "filename>>" + (isValidFilename && saved);
             Server.Send(message, client);
         }
 
@@ -1277,9 +1283,12 @@ namespace VeldaTor
                 }
                 catch (Exception ex)
                 {
-                    AppendToOutput("Error in ForeFlight transmission. Stopping Broadcast.");
-                    AppendToOutput(ex.Message);
-                    checkBoxForeFlight.Checked = false;
+                    BeginInvoke(new Action(() =>
+                    {
+                        AppendToOutput("Error in ForeFlight transmission. Stopping Broadcast.");
+                        AppendToOutput(ex.Message);
+                        checkBoxForeFlight.Checked = false;
+                    }));
                     ForeFlightDataTimer.Stop();
                 }
             }

@@ -124,7 +124,7 @@ namespace VeldaTor
                         {
                             coverageUnder.DetermineCloudTop(coverageOver.CloudBase, 2000);
                             coverageUnder.CoverageIndex = coverage;
-                            coverages.RemoveAt(i);
+                            coverages.RemoveAt(i + 1);
                             // Step back so the merged layer is compared again with the next one,
                             // which may now overlap it too.
                             i--;
@@ -274,8 +274,8 @@ namespace VeldaTor
         private static byte ProcessWX(double visibility, string wxString, out byte isStorm)
         {
             const int PENALTY = 10;
-            // Visibility here is in meters, so this penalty applies only below 3 m.
-            int typePenalty = visibility < 3 ? PENALTY : 0;
+            // Visibility here is in meters; the penalty applies below 3 statute miles.
+            int typePenalty = visibility < Utilities.StatueMilesToMeters(3) ? PENALTY : 0;
 
             // check for storm first
             if (wxString.Contains("TS"))

@@ -215,7 +215,7 @@ namespace VeldaTor
 
           case "intensity":
             PrecipitationIntensityIndices[LayerIndex] = Value;
-            if (IsStorming)
+            if (IsStorming && (LayerIndex == 0))
             {
               int Difference = 2000 + (int)(20000 * (((double)PrecipitationIntensityIndices[LayerIndex] + 1) / 3));
               Tops[LayerIndex] = Math.Min(Bases[LayerIndex] + Difference, 50000 - (2 - LayerIndex) * 2000);
@@ -418,8 +418,7 @@ namespace VeldaTor
       StringBuilder Message = new StringBuilder();
       Message.Append("METAR GLOB ");
 
-      // Uses local time but labels it Z.
-      Message.Append(LastUpdate.ToString("ddHHmm") + "Z ");
+      Message.Append(LastUpdate.ToUniversalTime().ToString("ddHHmm") + "Z ");
       Message.Append(WindDirections[0].ToString("D3") + WindSpeeds[0].ToString("D2") + "KT ");
       Message.Append(FSXVisibilityFromIndex(VisibilityIndices[0]) + " ");
       Message.Append(PlainPrecipitation());

@@ -10,7 +10,8 @@
 // (Pacific standard time); pause, freeze and crash state; weather settings; flights saved as .fxml
 // files under <Documents>/Prepar3D vN Files. A big move while frozen, a clock change, a flight load
 // and a crash reset reload the scenery: "Sim" stopped, then running. A line "CRASH" on a connection,
-// or the aircraft sinking below the ground, makes it crash. "EXC 1" answers what it cannot serve.
+// or the aircraft sinking below the ground, makes it crash; a line "DROP" drops every other
+// connection, as a simulator losing its clients would. "EXC 1" answers what it cannot serve.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -47,6 +48,7 @@ namespace Prepar3D
 
     class Connection
     {
+        public TcpClient Tcp;
         public StreamWriter Writer;
         public bool Open;
 
@@ -208,7 +210,7 @@ namespace Prepar3D
 
         static void Serve(TcpClient tcp)
         {
-            Connection connection = new Connection { Writer = new StreamWriter(tcp.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" } };
+            Connection connection = new Connection { Tcp = tcp, Writer = new StreamWriter(tcp.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" } };
             lock (Gate)
                 Connections.Add(connection);
             try
@@ -406,6 +408,11 @@ namespace Prepar3D
 
                 case "CRASH":
                     Crash();
+                    break;
+
+                case "DROP":
+                    foreach (Connection other in Connections.Where(c => c != connection))
+                        other.Tcp.Client.Shutdown(SocketShutdown.Both);
                     break;
 
                 default:

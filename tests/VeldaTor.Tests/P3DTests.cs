@@ -182,8 +182,17 @@ namespace VeldaTor.Tests
             using (Connect())
                 program.Disconnect();
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 51001));
-            using (Connect())
+            using (TabletClient tablet = Connect())
             {
+                // A dropped connection is made again and the flight goes on.
+                program.ClearLog();
+                Sim("DROP", false);
+                Assert.True(program.WaitForLog("Connection error. Attempting to reconnect...\nConnected to " + Name(4)), program.Log);
+                tablet.Send("pause", "0");
+                tablet.WaitFor("pause>>0");
+                tablet.Clear();
+                tablet.WaitFor("flight>>");
+
                 program.ClearLog();
                 StopStandIn();
                 Assert.True(program.WaitForLog("Connection error. Attempting to reconnect...\nUnable to connect, check that simulator is running and try again."));
@@ -237,6 +246,14 @@ namespace VeldaTor.Tests
                     Assert.StartsWith("XGPSTalvaTixX,-122.", sentences.First(s => s.StartsWith("XGPS")));
                     // The A320 flies at 1200 ft, 767 ft over the ground: airborne.
                     Assert.Equal("1", sentences.First(s => s.Contains("N320SK")).Split(',')[6]);
+
+                    // A send that fails (here on a closed socket) is logged; the next go out on a new one.
+                    object connector = typeof(SocketServer).GetField("foreFlight", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(program.Form.Server);
+                    ((Socket)typeof(ForeFlightConnector).GetField("udpSocket", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(connector)).Close();
+                    Assert.True(program.WaitForLog("ForeFlight Send Error: "));
+                    while (listener.Available > 0)
+                        listener.Receive(ref from);
+                    Assert.StartsWith("X", Encoding.UTF8.GetString(listener.Receive(ref from)));
                 }
                 finally
                 {
@@ -256,6 +273,16 @@ namespace VeldaTor.Tests
         [Fact]
         public void DiscoveryRequestIsAnswered()
         {
+            // With the discovery port taken, the server says so.
+            program.Disconnect();
+            using (Socket taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+            {
+                taken.Bind(new IPEndPoint(IPAddress.Any, 51000));
+                using (Connect())
+                    Assert.True(program.WaitForLog("Discovery Error: "), program.Log);
+            }
+            program.Disconnect();
+
             using (Connect())
             using (UdpClient reply = new UdpClient(new IPEndPoint(IPAddress.Loopback, 51002)))
             using (UdpClient request = new UdpClient())
@@ -348,6 +375,11 @@ namespace VeldaTor.Tests
                 Assert.True(ProgramFixture.Wait(() => Math.Abs(SimNumber("Plane Altitude", "feet") - 437.1) < 0.01, 10000));
                 Assert.Equal("1", SimVar("Brake Parking Position", "position", "INT32"));
                 Assert.InRange(SimNumber("Plane Latitude", "degrees"), 47.4311, 47.4312);
+                // A time change before the simulator's restart still puts the aircraft on the ground.
+                tablet.Send("reposition", RunwayId(tablet, "16C") + "::threshold::0");
+                tablet.Send("time", "45000");
+                tablet.WaitFor("updating>>end");
+                Assert.True(ProgramFixture.Wait(() => Math.Abs(SimNumber("Plane Altitude", "feet") - 437.1) < 0.01, 10000));
 
                 tablet.Send("repositionlatlong", "47.5::-122.3::3000::0");
                 Assert.True(ProgramFixture.Wait(() => SimNumber("Plane Altitude", "feet") == 3000, 5000));
@@ -567,6 +599,11 @@ namespace VeldaTor.Tests
             {
                 try
                 {
+                    // A save the server cannot write is reported as failed.
+                    Directory.CreateDirectory(Path.Combine(ProgramFixture.Home, ".config", "RalvaRel", "TalvaTixX Server", "Saves", "P3Dv4", "p3d-blocked.xml"));
+                    tablet.Send("save", "p3d-blocked");
+                    Assert.Equal("filename>>False", tablet.WaitFor("filename>>"));
+
                     tablet.Send("failure", "0||3||1");
                     tablet.Send("altitude", "2500");
                     Assert.True(ProgramFixture.Wait(() => SimNumber("Plane Altitude", "feet") > 2500, 5000));
@@ -593,6 +630,7 @@ namespace VeldaTor.Tests
                     tablet.Send("failure", "reset");
                     tablet.WaitFor("failures>>");
                     File.Delete(save);
+                    File.Delete(Path.Combine(ProgramFixture.Home, "Prepar3D v4 Files", "p3d-blocked.fxml"));
                 }
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -322,6 +323,13 @@ namespace VeldaTor.Tests
                 tablet.Send("weather", "0::base::3000||0::speed::25||0::direction::270");
                 Assert.StartsWith("weather>>False||", tablet.WaitFor("weather>>"));
                 Assert.True(ProgramFixture.Wait(() => StandInLog.Contains("layer1=3000-") && StandInLog.Contains("wind1=270@25"), 5000));
+                // While the first layer storms (X-Plane), an intensity for the second leaves its heights.
+                tablet.Send("weather", "0::type::2");
+                string storm = tablet.WaitFor("weather>>");
+                tablet.Send("weather", "1::intensity::1");
+                Assert.Equal(Heights(storm), Heights(tablet.WaitFor("weather>>")));
+                tablet.Send("weather", "0::type::0");
+                tablet.WaitFor("weather>>");
 
                 tablet.Send("savewx", "xpe-preset");
                 Assert.Equal("wxfilename>>True", tablet.WaitFor("wxfilename>>"));
@@ -329,6 +337,15 @@ namespace VeldaTor.Tests
                 Assert.Contains("xpe-preset", tablet.WaitFor("wxpresets>>"));
                 tablet.Send("loadwx", "xpe-preset");
                 tablet.WaitFor("weather>>False");
+                // Loaded twice over other ground (Yakima, at sea level here), the layers land the same.
+                tablet.Send("repositionlatlong", "46.57::-120.54::5000::0");
+                tablet.WaitFor("repos");
+                tablet.Send("pause", "0");
+                Assert.True(ProgramFixture.Wait(() => Field(tablet.WaitFor("flight>>"), 10) == 0, 5000));
+                tablet.Send("loadwx", "xpe-preset");
+                string loaded = tablet.WaitFor("weather>>False");
+                tablet.Send("loadwx", "xpe-preset");
+                Assert.Equal(Heights(loaded), Heights(tablet.WaitFor("weather>>False")));
 
                 Settings.Default["MetarServiceUrl"] = "http://127.0.0.1:51093/api/data/dataserver";
                 using (Process metar = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(ProgramFixture.Repo, "stubs", "MetarService", "metar_service.py") + "\" 51093") { UseShellExecute = false }))
@@ -339,15 +356,27 @@ namespace VeldaTor.Tests
                         tablet.Send("weather", "real");
                         Assert.StartsWith("weather>>True||K", tablet.WaitFor("weather>>"));
                         Assert.True(ProgramFixture.Wait(() => StandInLog.Contains("pressure=300"), 5000));
+                        // KYKM's overlapping SCT010 and BKN012 (field at 1062 ft) merge into the lower.
+                        Assert.Contains("layer1=2062-", StandInLog);
                         tablet.Send("weather", "custom");
                         tablet.WaitFor("weather>>False");
                     }
                     finally
                     {
                         metar.Kill();
+                        tablet.Send("repositionlatlong", "47.5::-122.3::3000::0");
+                        tablet.WaitFor("repos");
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The base and top of each layer in a weather>> message.
+        /// </summary>
+        private static string Heights(string weather)
+        {
+            return string.Join("||", weather.Split(new[] { "||" }, StringSplitOptions.None).Skip(5).Select(layer => string.Join("::", layer.Split(new[] { "::" }, StringSplitOptions.None).Take(2))));
         }
 
         [Fact]
@@ -571,18 +600,25 @@ namespace VeldaTor.Tests
             using (Connect())
             using (UdpClient foreFlight = new UdpClient(new IPEndPoint(IPAddress.Loopback, 49002)))
             {
+                // Sent from threads whose culture has a decimal comma, the sentences keep their fields.
+                CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
                 program.Ui(() => program.Control<CheckBox>("checkBoxForeFlight").Checked = true);
                 try
                 {
                     foreFlight.Client.ReceiveTimeout = 5000;
-                    HashSet<string> kinds = new HashSet<string>();
+                    Dictionary<string, string> kinds = new Dictionary<string, string>();
                     IPEndPoint from = null;
                     while (kinds.Count < 3)
-                        kinds.Add(Encoding.UTF8.GetString(foreFlight.Receive(ref from)).Substring(0, 4));
-                    Assert.Equal(new[] { "XATT", "XGPS", "XTRA" }, kinds.OrderBy(k => k));
+                    {
+                        string sentence = Encoding.UTF8.GetString(foreFlight.Receive(ref from));
+                        kinds[sentence.Substring(0, 4)] = sentence;
+                    }
+                    Assert.Equal(new[] { "XATT", "XGPS", "XTRA" }, kinds.Keys.OrderBy(k => k));
+                    Assert.Equal(new[] { 4, 6, 10 }, kinds.OrderBy(k => k.Key).Select(k => k.Value.Split(',').Length));
                 }
                 finally
                 {
+                    CultureInfo.DefaultThreadCurrentCulture = null;
                     program.Ui(() => program.Control<CheckBox>("checkBoxForeFlight").Checked = false);
                 }
             }
