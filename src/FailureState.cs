@@ -34,7 +34,7 @@ namespace VeldaTor
         public int NumberOfEngines { get; private set; }
 
         /// <summary>
-        /// The Prepar3D list. "Engines" must stay at index 3 (Preparedv3Interface.AutoStart).
+        /// The Prepar3D list. "Engines" must stay at index 3 (Prepar3Dv3Interface.AutoStart).
         /// </summary>
         public void LoadFSX(int numberOfEngines)
         {

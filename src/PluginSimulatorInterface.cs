@@ -16,7 +16,7 @@ namespace VeldaTor
     /// Connection to a simulator through the program's plugin inside it (X-Plane, ELITE): one
     /// line-based text link over loopback TCP, fields separated by tabs (see the protocol section
     /// of the README). Lines from the plugin are read on a background thread and handled on the
-    /// form's thread; requests go out from any thread. Each member follows Preparedv3Interface
+    /// form's thread; requests go out from any thread. Each member follows Prepar3Dv3Interface
     /// where the simulator can do the same.
     /// </summary>
     internal abstract class PluginSimulatorInterface : ISimulatorInterface
@@ -198,7 +198,7 @@ namespace VeldaTor
                 return;
             }
 
-            // The tablet's heading here is magnetic, as in Preparedv3Interface.
+            // The tablet's heading here is magnetic, as in Prepar3Dv3Interface.
             Place(newPosition, true);
             parent.PositionChanged();
             Send("pause", 1);
@@ -431,7 +431,7 @@ namespace VeldaTor
             IsUpdating = true;
             parent.SimUpdating("start", null);
 
-            // As Preparedv3Interface: a non-leap year, the day clamped to 1-365 and turned into the
+            // As Prepar3Dv3Interface: a non-leap year, the day clamped to 1-365 and turned into the
             // zulu day with the simulator's local time and zone offset.
             int year = DateTime.Now.Year;
             year = DateTime.IsLeapYear(year) ? (year - 1) : year;
@@ -817,7 +817,7 @@ namespace VeldaTor
         }
 
         /// <summary>
-        /// As Preparedv3Interface's sim start and stop events: the first start creates the condition
+        /// As Prepar3Dv3Interface's sim start and stop events: the first start creates the condition
         /// timer and the frame loop; a start ends any update; a stop lasting a second marks one.
         /// </summary>
         private void OnSimState(bool simRunning)

@@ -1049,19 +1049,19 @@ namespace VeldaTor
                     case "Prepar3D v3":
                         RunningSimulator = "P3Dv3";
                         success = LoadAircraft(false);
-                        Simulator = new Preparedv3Interface(this, FlightDataFrequency);
+                        Simulator = new Prepar3Dv3Interface(this, FlightDataFrequency);
                         break;
 
                     case "Prepar3D v4":
                         RunningSimulator = "P3Dv4";
                         success = LoadAircraft(false);
-                        Simulator = new Preparedv3Interface(this, FlightDataFrequency);
+                        Simulator = new Prepar3Dv3Interface(this, FlightDataFrequency);
                         break;
 
                     case "Prepar3D v5":
                         RunningSimulator = "P3Dv5";
                         success = LoadAircraft(false);
-                        Simulator = new Preparedv3Interface(this, FlightDataFrequency);
+                        Simulator = new Prepar3Dv3Interface(this, FlightDataFrequency);
                         break;
 
                     default:

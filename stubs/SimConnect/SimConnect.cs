@@ -1,5 +1,5 @@
 // Stand-in for the managed SimConnect library of Prepar3D (assembly LockheedMartin.Prepar3D.SimConnect),
-// written from what Preparedv3Interface calls; only those members exist. It talks to the Prepar3D
+// written from what Prepar3Dv3Interface calls; only those members exist. It talks to the Prepar3D
 // stand-in (stubs/Prepar3D) over loopback TCP port 51500, one message a line, fields separated by tabs:
 //   to the sim:   OPEN name | GET request define objecttype radius count (name units type)*
 //                 | SET object count (name units type value)* | EVENT simevent data | CHANGE title

@@ -15,7 +15,7 @@ using Xunit;
 namespace VeldaTor.Tests
 {
     /// <summary>
-    /// The Prepar3D jobs, run through the program and Preparedv3Interface on the Prepar3D stand-in
+    /// The Prepar3D jobs, run through the program and Prepar3Dv3Interface on the Prepar3D stand-in
     /// (stubs/Prepar3D), whose state the tests read as a SimConnect client would.
     /// </summary>
     [Collection("Program")]
@@ -69,7 +69,7 @@ namespace VeldaTor.Tests
         internal TabletClient Connect(int version = 4)
         {
             bool connected = standIn != null && !standIn.HasExited && standInVersion == version && program.Ui(() =>
-                program.Form.Simulator is Preparedv3Interface && program.Form.Simulator.SimulatorName == Name(version) &&
+                program.Form.Simulator is Prepar3Dv3Interface && program.Form.Simulator.SimulatorName == Name(version) &&
                 program.Control<Button>("buttonSim").Text.StartsWith("Disconnect"));
             if (!connected)
             {

@@ -15,7 +15,7 @@ namespace VeldaTor
     /// Windows Forms window that owns the SimConnect session. SimConnect messages are pumped on
     /// this window's thread, and every request, event and data write to the sim goes through here.
     /// </summary>
-    internal class Preparedv3Interface : Form, ISimulatorInterface
+    internal class Prepar3Dv3Interface : Form, ISimulatorInterface
     {
         private enum DEFINITIONS
         {
@@ -387,7 +387,7 @@ namespace VeldaTor
         
         private bool TFDiInitialized = false;
 
-        public Preparedv3Interface(VeldaTorForm parent, int frequency)
+        public Prepar3Dv3Interface(VeldaTorForm parent, int frequency)
         {
             this.parent = parent;
 
