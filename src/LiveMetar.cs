@@ -137,7 +137,7 @@ namespace VeldaTor
                 {
                     vis = 100;
                 }
-                vis = Utilities.StatueMilesToMeters(vis);
+                vis = Utilities.StatuteMilesToMeters(vis);
 
                 byte precType, weatherIndex;
                 int mightIce;
@@ -295,7 +295,7 @@ namespace VeldaTor
                 clouds.Sort((a, b) => a.CloudBase.CompareTo(b.CloudBase));
 
                 var vis = Utilities.ComplexParse(visibility.InnerText);
-                vis = Utilities.StatueMilesToMeters(vis);
+                vis = Utilities.StatuteMilesToMeters(vis);
 
                 byte precType;
                 byte precValue = 0;
@@ -475,7 +475,7 @@ namespace VeldaTor
         /// </summary>
         private static byte ProcessELITEWX(double visibility, string wxString, out byte precType, out int mightIce)
         {
-            int addlData = Utilities.StatueMilesToMeters(3) > visibility ? 10 : 0;
+            int addlData = Utilities.StatuteMilesToMeters(3) > visibility ? 10 : 0;
             var iceRegex = new Regex("(FZ)|(SH)|(TS)|(DZ)|(RA)|(GR)|(GS)|(IC)|(PL)|(SG)|(SN)");
             mightIce = iceRegex.Match(wxString).Success ? 1 : 0;
             if (wxString.Contains("TS"))
@@ -549,7 +549,7 @@ namespace VeldaTor
         /// </summary>
         private static byte ProcessWX(double visibility, string wxString, out byte isStorm, out int mightIce)
         {
-            int addlData = Utilities.StatueMilesToMeters(3) > visibility ? 10 : 0;
+            int addlData = Utilities.StatuteMilesToMeters(3) > visibility ? 10 : 0;
             var iceRegex = new Regex("(FZ)|(SH)|(TS)|(DZ)|(RA)|(GR)|(GS)|(IC)|(PL)|(SG)|(SN)");
             mightIce = iceRegex.Match(wxString).Success ? 1 : 0;
             if (wxString.Contains("TS"))

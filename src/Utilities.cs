@@ -228,7 +228,6 @@ namespace VeldaTor
             double longitudeRadians = DegreesToRadians(longitude);
             double headingDegrees = (heading + 180) % 360;
             double headingRadians = DegreesToRadians(headingDegrees);
-            headingRadians = DegreesToRadians((heading + 180) % 360);
             double newLatitude = CalculateLatitude(latitudeRadians, radialDistance, headingRadians);
             double newLongitude = CalculateLongitude(latitudeRadians, newLatitude, longitudeRadians, radialDistance, headingRadians);
             position.latitude = RadiansToDegrees(newLatitude);
@@ -292,7 +291,7 @@ namespace VeldaTor
             return feet / 6076.12;
         }
 
-        public static double StatueMilesToMeters(double statuteMiles)
+        public static double StatuteMilesToMeters(double statuteMiles)
         {
             return statuteMiles * 1609.34;
         }
@@ -307,12 +306,12 @@ namespace VeldaTor
             return feetPerSecond / 1.68781;
         }
 
-        public static double CelsiusToFarenheit(double tempC)
+        public static double CelsiusToFahrenheit(double tempC)
         {
             return 1.8 * tempC + 32;
         }
 
-        public static double FarenheitToCelsius(double tempF)
+        public static double FahrenheitToCelsius(double tempF)
         {
             return (5.0 / 9) * (tempF - 32);
         }
@@ -385,7 +384,7 @@ namespace VeldaTor
             return BCDvalue;
         }
 
-        public static bool VersionOutdated(byte[] data, int mimimumVersion, out string versionNumber)
+        public static bool VersionOutdated(byte[] data, int minimumVersion, out string versionNumber)
         {
             // Only a 12-byte packet is checked: an 8-byte ASCII tag followed by a 4-byte version.
             // Any other length counts as outdated and reports "1.0.0".
@@ -397,7 +396,7 @@ namespace VeldaTor
                 var versionToCheck = BitConverter.ToInt32(data, 8);
                 versionNumber = data[10] + "." + data[9] + "." + data[8];
                 // The client is outdated if the tag differs or its version is below the minimum.
-                return (false == magicString.Equals("Elite596")) || (mimimumVersion > versionToCheck);
+                return (false == magicString.Equals("Elite596")) || (minimumVersion > versionToCheck);
             }
 
             versionNumber = "1.0.0";

@@ -152,7 +152,7 @@ namespace VeldaTor
                 // so it is widened to 100 mi before conversion.
                 if (Math.Abs(visibilityMi - 10d) <= 0.1d)
                     visibilityMi = 100d;
-                double visibilityMeters = Utilities.StatueMilesToMeters(visibilityMi);
+                double visibilityMeters = Utilities.StatuteMilesToMeters(visibilityMi);
 
                 // determine weather
                 byte isStorm = 0;
@@ -275,7 +275,7 @@ namespace VeldaTor
         {
             const int PENALTY = 10;
             // Visibility here is in meters; the penalty applies below 3 statute miles.
-            int typePenalty = visibility < Utilities.StatueMilesToMeters(3) ? PENALTY : 0;
+            int typePenalty = visibility < Utilities.StatuteMilesToMeters(3) ? PENALTY : 0;
 
             // check for storm first
             if (wxString.Contains("TS"))

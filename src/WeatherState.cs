@@ -292,11 +292,11 @@ namespace VeldaTor
         }
       }
 
-      double TemperatureCelsius = Utilities.FarenheitToCelsius(Temperature);
+      double TemperatureCelsius = Utilities.FahrenheitToCelsius(Temperature);
       // Dew point is always derived from temperature at 50% humidity here, and the stored DewPoint
       // is overwritten as a side effect. ToMessage reports whichever value was last computed.
       double DewPointCelsius = Utilities.DewPointFromTemp(TemperatureCelsius, 50);
-      DewPoint = (int)Math.Round(Utilities.CelsiusToFarenheit(DewPointCelsius));
+      DewPoint = (int)Math.Round(Utilities.CelsiusToFahrenheit(DewPointCelsius));
 
       Metar.Append($"{((int)Math.Round(TemperatureCelsius)).ToString("D2")}/{((int)Math.Round(DewPointCelsius)).ToString("D2")} ");
       Metar.Append($"A{QNH.ToString("D4")}");
@@ -319,9 +319,9 @@ namespace VeldaTor
       // X-Plane gets only a snow flag: 1 for snow, 0 for anything else.
       byte Precipitation = (2 == PrecipitationTypeIndices[0]) ? (byte)1 : (byte)0;
 
-      double TemperatureCelsius = Utilities.FarenheitToCelsius(Temperature);
+      double TemperatureCelsius = Utilities.FahrenheitToCelsius(Temperature);
       double DewPointCelsius = Utilities.DewPointFromTemp(TemperatureCelsius, 50);
-      DewPoint = (int)Math.Round(Utilities.CelsiusToFarenheit(DewPointCelsius));
+      DewPoint = (int)Math.Round(Utilities.CelsiusToFahrenheit(DewPointCelsius));
 
       List<byte> Message = new List<byte>();
       Message.AddRange(BitConverter.GetBytes(XPlaneVisibilityFromIndex(VisibilityIndices[0])));
@@ -367,7 +367,7 @@ namespace VeldaTor
       Message.AddRange(BitConverter.GetBytes((ushort)IcingRateIndices[0]));
       Message.Add(Precipitation);
       Message.Add(Intensity);
-      Message.AddRange(BitConverter.GetBytes((float)Utilities.FarenheitToCelsius(Temperature)));
+      Message.AddRange(BitConverter.GetBytes((float)Utilities.FahrenheitToCelsius(Temperature)));
       // The dew point field is sent as zero for ELITE.
       Message.AddRange(BitConverter.GetBytes(0f));
       Message.AddRange(BitConverter.GetBytes(QNH));
