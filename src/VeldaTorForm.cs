@@ -19,7 +19,7 @@ namespace VeldaTor
         public SocketServer Server;
         public ISimulatorInterface Simulator;
         public Dictionary<string, AircraftData> AircraftByVariation;
-        string AircraftByModel;
+        string AvailableAircraft;
         public string ServerVersion;
         public LicenseTypes ServerType;
         private string ServerUpdateUrl;
@@ -159,7 +159,7 @@ namespace VeldaTor
         // finds aircraft in the directory and builds the database of the aircraft
         public bool LoadAircraft(bool recursion)
         {
-            AircraftByVariation = AircraftDataBase.ReadFromDataBase(RunningSimulator, out AircraftByModel);
+            AircraftByVariation = AircraftDataBase.ReadFromDataBase(RunningSimulator, out AvailableAircraft);
 
             if (AircraftByVariation != null)
             {
@@ -181,9 +181,9 @@ namespace VeldaTor
             RunwayData runway = DatabaseReader.GetRunway(int.Parse(parts[0]));
 
             AirportData airport = DatabaseReader.GetAirportForID(runway.AirportID);
-            bool pausedPref = int.Parse(parts[2]) != 0;
+            bool tuneApproach = int.Parse(parts[2]) != 0;
 
-            Simulator.Reposition(runway, airport.ICAO, parts[1], pausedPref, client);
+            Simulator.Reposition(runway, airport.ICAO, parts[1], tuneApproach, client);
         }
 
         public void RepositionLatLong(string message, Client client)
@@ -205,11 +205,11 @@ namespace VeldaTor
         {
             string[] parts = message.Split(ComponentDelimiter, StringSplitOptions.RemoveEmptyEntries);
 
-            int msecs = int.Parse(parts[0]);
-            int msecsPerPushbackSecond = int.Parse(parts[1]);
-            int headingOffset = int.Parse(parts[2]);
+            int distance = int.Parse(parts[0]);
+            int angle = int.Parse(parts[1]);
+            int radius = int.Parse(parts[2]);
 
-            Simulator.BeginPushback(msecs, msecsPerPushbackSecond, headingOffset, client);
+            Simulator.BeginPushback(distance, angle, radius, client);
         }
 
         public void ToggleJetway(Client client)
@@ -260,16 +260,16 @@ namespace VeldaTor
         public void ChangeTime(string message, Client client)
         {
             int hh, mm;
-            int hms = int.Parse(message);
-            hh = hms / 3600;
-            mm = (hms % 3600) / 60;
+            int secondsOfDay = int.Parse(message);
+            hh = secondsOfDay / 3600;
+            mm = (secondsOfDay % 3600) / 60;
             Simulator.ChangeTime(hh, mm, client);
         }
 
         public void ChangeDate(string message, Client client)
         {
-            int yyyymmdd = int.Parse(message);
-            Simulator.ChangeDate(yyyymmdd, client);
+            int dayOfYear = int.Parse(message);
+            Simulator.ChangeDate(dayOfYear, client);
         }
 
         public void ChangeFailures(string failure, Client client)
@@ -361,9 +361,9 @@ namespace VeldaTor
                     break;
 
                 case "runways":         // <AirportID>
-                    int AirportID = int.Parse(request[1]);
-                    List<RunwayData> runways = AirportDataReader.GetRunwaysAtAirport(AirportID);
-                    SendRunwaytData(runways, client);
+                    int airportID = int.Parse(request[1]);
+                    List<RunwayData> runways = AirportDataReader.GetRunwaysAtAirport(airportID);
+                    SendRunwayData(runways, client);
                     break;
 
                 case "aircraft":
@@ -428,7 +428,7 @@ namespace VeldaTor
             if (Server != null)
             {
                 StringBuilder builder = new StringBuilder("availableaircraft>>");
-                builder.Append(AircraftByModel);
+                builder.Append(AvailableAircraft);
                 Server.Send(builder.ToString(), client);
             }
         }
@@ -591,7 +591,7 @@ namespace VeldaTor
             Server.Send(builder.ToString(), client);
         }
 
-        private void SendRunwaytData(List<RunwayData> data, Client client)
+        private void SendRunwayData(List<RunwayData> data, Client client)
         {
             AvailableRunways = new Dictionary<string, RunwayData>();
             StringBuilder builder = new StringBuilder("runways>>");
@@ -618,7 +618,7 @@ namespace VeldaTor
                 builder.Append(entry + ItemDelimiter[0]);
             }
             if (0 < saveInfo.Count)
-                builder.Remove(builder.Length - 2, 2);
+                builder.Remove(builder.Length - ItemDelimiter[0].Length, ItemDelimiter[0].Length);
             Server.Send(builder.ToString(), client);
         }
 
@@ -635,7 +635,7 @@ namespace VeldaTor
                 }
             }
             if (0 < WeatherPresets?.Count)
-                builder.Remove(builder.Length - 2, 2);
+                builder.Remove(builder.Length - ItemDelimiter[0].Length, ItemDelimiter[0].Length);
 
             Server.Send(builder.ToString(), client);
         }
@@ -1261,8 +1261,8 @@ namespace VeldaTor
         private void VeldaTorForm_Load(object sender, EventArgs e)
         {
             updateStatusLabel.Text = "Checking for updates ....";
-            Thread ctrdSimC = new Thread(UpdateCheckProc);
-            ctrdSimC.Start(this);
+            Thread updateCheckThread = new Thread(UpdateCheckProc);
+            updateCheckThread.Start(this);
         }
 
         private void UpdateForeFlight(object sender, System.Timers.ElapsedEventArgs e)
@@ -1420,8 +1420,8 @@ namespace VeldaTor
                 else
                     AppendToOutput("Initiating shutdown...");
 
-                System.Threading.Thread ctrdSimC = new Thread(RemoteShutdownProc);
-                ctrdSimC.Start(this);
+                Thread remoteShutdownThread = new Thread(RemoteShutdownProc);
+                remoteShutdownThread.Start(this);
 
                 RemoteShutdownInProgress = true;
             }
@@ -1561,18 +1561,18 @@ namespace VeldaTor
         private void activationButton_Click(object sender, EventArgs e)
         {
             // Show the activation dialog
-            ActivationForm ac = new ActivationForm(licensor, ServerType);
-            DialogResult score = ac.ShowDialog();
+            ActivationForm activationForm = new ActivationForm(licensor, ServerType);
+            DialogResult result = activationForm.ShowDialog();
 
             // Get the label to use for the successful message depending on license type
             String verb = (this.ServerType == LicenseTypes.Pro) ? "Deactivation" : "Activation";
 
-            if (score == DialogResult.No)
+            if (result == DialogResult.No)
             {
                 // Report the error if the operation failed
                 this.AppendToOutput(verb + " Error: " + licensor.LastError);
             }
-            else if (score == DialogResult.Yes)
+            else if (result == DialogResult.Yes)
             {
                 MessageBox.Show(verb + " successful!" + "\r\nTalvaTixX Server will now exit for changes to take effect. Please restart the program for continued use.", verb + " Message", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Application.Exit();
@@ -1583,10 +1583,10 @@ namespace VeldaTor
         {
             string[] parts = message.Split(ComponentDelimiter, StringSplitOptions.RemoveEmptyEntries);
 
-            string contentByte = parts[0];
-            string contentValue = parts[1];
+            string publisher = parts[0];
+            string command = parts[1];
 
-            Simulator.ProcessPublisherCommand(contentByte, contentValue, client);
+            Simulator.ProcessPublisherCommand(publisher, command, client);
         }
     }
 }
