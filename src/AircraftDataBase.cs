@@ -193,14 +193,14 @@ namespace VeldaTor
                     }
                 }
 
-                StringBuilder avaialbleBuilder = new StringBuilder();
+                StringBuilder availableBuilder = new StringBuilder();
                 foreach (StringBuilder sb in modelToVariations.Values)
-                    avaialbleBuilder.Append(sb.ToString() + "||");
+                    availableBuilder.Append(sb.ToString() + "||");
 
                 // Strips the final "||". On an empty table this throws, and the catch returns
                 // null.
-                avaialbleBuilder.Remove(avaialbleBuilder.Length - 2, 2);
-                availableAircraft = avaialbleBuilder.ToString();
+                availableBuilder.Remove(availableBuilder.Length - 2, 2);
+                availableAircraft = availableBuilder.ToString();
 
                 return complete;
             }
@@ -259,12 +259,12 @@ namespace VeldaTor
                     }
                 }
 
-                StringBuilder avaialbleBuilder = new StringBuilder();
+                StringBuilder availableBuilder = new StringBuilder();
                 foreach (StringBuilder sb in modelToVariations.Values)
-                    avaialbleBuilder.Append(sb.ToString() + "||");
+                    availableBuilder.Append(sb.ToString() + "||");
 
-                avaialbleBuilder.Remove(avaialbleBuilder.Length - 2, 2);
-                availableAircraft = avaialbleBuilder.ToString();
+                availableBuilder.Remove(availableBuilder.Length - 2, 2);
+                availableAircraft = availableBuilder.ToString();
 
                 return complete;
             }
@@ -376,7 +376,7 @@ namespace VeldaTor
                 message = String.Empty;
                 int count = 0;
                
-                Dictionary<string, string[]> dicToAdd = new Dictionary<string, string[]>();
+                Dictionary<string, string[]> foldersByType = new Dictionary<string, string[]>();
 
                 foreach (String folder in Directory.GetDirectories(aircraftFolder))
                 {
@@ -386,7 +386,7 @@ namespace VeldaTor
                     {
 
                         String[] aircraftFolders = Directory.GetDirectories(folder);
-                        dicToAdd.Add(folderName, aircraftFolders);
+                        foldersByType.Add(folderName, aircraftFolders);
                         count += aircraftFolders.Length;
                     }
                 }
@@ -399,7 +399,7 @@ namespace VeldaTor
                
                 List<AircraftData> allData = new List<AircraftData>();
 
-                foreach (KeyValuePair<string, string[]> kvp in dicToAdd)
+                foreach (KeyValuePair<string, string[]> kvp in foldersByType)
                 {
                     foreach (string subFolder in kvp.Value)
                     {
@@ -479,7 +479,7 @@ namespace VeldaTor
                 String startToken = @"(?<=^\s*";
                 // Skips an optional opening quote and stops before an optional closing quote. The
                 // value must start with a word character, so an empty value gives no match.
-                String endtoken = @"\s*=[^\S\r\n]*['""]?)[\w\d].*?(?=['""]?\s*$)";
+                String endToken = @"\s*=[^\S\r\n]*['""]?)[\w\d].*?(?=['""]?\s*$)";
                 // Takes the rest of the line after "=" without trimming quotes. Quotes on title
                 // and ui_type are removed further down.
                 String endLineToken = @"\s*=[^\S\r\n]*)\S.*?(?=\s*$)";
@@ -490,10 +490,10 @@ namespace VeldaTor
 
                 // Parsing tokens
                 String titleToken = startToken + "title" + endLineToken;
-                String panelToken = startToken + "panel" + endtoken;
+                String panelToken = startToken + "panel" + endToken;
                 String aircraftToken = startToken + "ui_type" + endLineToken;
-                String producedToken = startToken + "ui_createdby" + endtoken;
-                String batteryToken = startToken + "max_battery_voltage" + endtoken;
+                String producedToken = startToken + "ui_createdby" + endToken;
+                String batteryToken = startToken + "max_battery_voltage" + endToken;
                 // Fallback battery source: the number after the first two comma-separated digits
                 // of avionics_bus. For example, "avionics_bus = 0, 5, 17.5" yields 17.5.
                 String backupToken = startToken + @"avionics_bus\s*=\s*\d\s*,\s*\d\s*,\s*)\d+(\.\d+)?(?=.*?$)";
@@ -650,24 +650,24 @@ namespace VeldaTor
 
                 using (connect)
                 {
-                    using (SQLiteCommand retrieveDBAircraft = new SQLiteCommand(connect))
+                    using (SQLiteCommand command = new SQLiteCommand(connect))
                     {
                         connect.Open();
                         connect.ChangePassword(Password);
-                        retrieveDBAircraft.CommandText = createTable;
-                        retrieveDBAircraft.ExecuteNonQuery();
+                        command.CommandText = createTable;
+                        command.ExecuteNonQuery();
 
-                        int id = 0;
+                        int rowsSinceStep = 0;
 
                         using (SQLiteTransaction transaction = connect.BeginTransaction())
                         {
-                            retrieveDBAircraft.CommandText = "INSERT INTO " + simulator + " (AircraftType, Title, Model, Publisher, MaxBatteryVoltage) Values(?,?,?,?,?)";
+                            command.CommandText = "INSERT INTO " + simulator + " (AircraftType, Title, Model, Publisher, MaxBatteryVoltage) Values(?,?,?,?,?)";
 
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.Double));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.Double));
 
                             foreach (AircraftData data in userAircraft)
                             {
@@ -676,20 +676,20 @@ namespace VeldaTor
                                 data.Variations.Sort();
                                 foreach (String variation in data.Variations)
                                 {
-                                    retrieveDBAircraft.Parameters[0].Value = data.Type;
-                                    retrieveDBAircraft.Parameters[1].Value = variation;
-                                    retrieveDBAircraft.Parameters[2].Value = data.Model;
-                                    retrieveDBAircraft.Parameters[3].Value = data.Publisher;
-                                    retrieveDBAircraft.Parameters[4].Value = data.MaxBattery;
-                                    retrieveDBAircraft.ExecuteNonQuery();
-                                    id++;
+                                    command.Parameters[0].Value = data.Type;
+                                    command.Parameters[1].Value = variation;
+                                    command.Parameters[2].Value = data.Model;
+                                    command.Parameters[3].Value = data.Publisher;
+                                    command.Parameters[4].Value = data.MaxBattery;
+                                    command.ExecuteNonQuery();
+                                    rowsSinceStep++;
 
                                     // One progress step per 10 rows written. This uses up the 20%
                                     // margin added when the bar total was set.
-                                    if (10 <= id)
+                                    if (10 <= rowsSinceStep)
                                     {
                                         indicator.Invoke(new Action(() => { indicator.Increment(); }));
-                                        id = 0;
+                                        rowsSinceStep = 0;
                                     }
                                 }
                             }
@@ -727,7 +727,7 @@ namespace VeldaTor
                 message = String.Empty;
                 int count = 0;
 
-                Dictionary<string, string[]> dicToAdd = new Dictionary<string, string[]>();
+                Dictionary<string, string[]> foldersByType = new Dictionary<string, string[]>();
 
                 foreach (String folder in Directory.GetDirectories(aircraftFolder))
                 {
@@ -737,7 +737,7 @@ namespace VeldaTor
                     {
 
                         String[] aircraftFolders = Directory.GetDirectories(folder);
-                        dicToAdd.Add(folderName, aircraftFolders);
+                        foldersByType.Add(folderName, aircraftFolders);
                         count += aircraftFolders.Length;
                     }
                 }
@@ -746,7 +746,7 @@ namespace VeldaTor
 
                 List<AircraftData> allData = new List<AircraftData>();
 
-                foreach (KeyValuePair<string, string[]> kvp in dicToAdd)
+                foreach (KeyValuePair<string, string[]> kvp in foldersByType)
                 {
                     foreach (string subFolder in kvp.Value)
                     {
@@ -928,54 +928,54 @@ namespace VeldaTor
 
                 using (connect)
                 {
-                    using (SQLiteCommand retrieveDBAircraft = new SQLiteCommand(connect))
+                    using (SQLiteCommand command = new SQLiteCommand(connect))
                     {
                         connect.Open();
                         connect.ChangePassword(Password);
-                        retrieveDBAircraft.CommandText = createTable;
-                        retrieveDBAircraft.ExecuteNonQuery();
+                        command.CommandText = createTable;
+                        command.ExecuteNonQuery();
 
-                        int id = 0;
+                        int rowsSinceStep = 0;
 
                         using (SQLiteTransaction transaction = connect.BeginTransaction())
                         {
-                            retrieveDBAircraft.CommandText = "INSERT INTO " + simulator + " (AircraftType, Title, Model, Publisher, IsPistion, StarterPercent, FuelCapacities, MaxBattery) Values(?,?,?,?,?,?,?,?)";
+                            command.CommandText = "INSERT INTO " + simulator + " (AircraftType, Title, Model, Publisher, IsPistion, StarterPercent, FuelCapacities, MaxBattery) Values(?,?,?,?,?,?,?,?)";
 
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.Byte));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.Byte));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.Binary));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.Double));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.Byte));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.Byte));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.Binary));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.Double));
 
                             foreach (AircraftData data in userAircraft)
                             {
                                 data.Variations.Sort();
                                 foreach (String variation in data.Variations)
                                 {
-                                    retrieveDBAircraft.Parameters[0].Value = data.Type;
-                                    retrieveDBAircraft.Parameters[1].Value = variation;
-                                    retrieveDBAircraft.Parameters[2].Value = data.Model;
-                                    retrieveDBAircraft.Parameters[3].Value = data.Publisher;
-                                    retrieveDBAircraft.Parameters[4].Value = data.UseN1;
-                                    retrieveDBAircraft.Parameters[5].Value = data.StartPercent;
+                                    command.Parameters[0].Value = data.Type;
+                                    command.Parameters[1].Value = variation;
+                                    command.Parameters[2].Value = data.Model;
+                                    command.Parameters[3].Value = data.Publisher;
+                                    command.Parameters[4].Value = data.UseN1;
+                                    command.Parameters[5].Value = data.StartPercent;
 
                                     // Packs the 9 floats into 36 bytes in machine byte order.
                                     // ReadFromXPlane unpacks them the same way.
                                     byte[] bytes = new byte[36];
                                     Buffer.BlockCopy(data.FuelCapacity, 0, bytes, 0, 36);
-                                    retrieveDBAircraft.Parameters[6].Value = bytes;
+                                    command.Parameters[6].Value = bytes;
 
-                                    retrieveDBAircraft.Parameters[7].Value = data.MaxBattery;
-                                    retrieveDBAircraft.ExecuteNonQuery();
-                                    id++;
+                                    command.Parameters[7].Value = data.MaxBattery;
+                                    command.ExecuteNonQuery();
+                                    rowsSinceStep++;
 
-                                    if (10 <= id)
+                                    if (10 <= rowsSinceStep)
                                     {
                                         indicator.Invoke(new Action(() => { indicator.Increment(); }));
-                                        id = 0;
+                                        rowsSinceStep = 0;
                                     }
                                 }
                             }
@@ -1090,23 +1090,23 @@ namespace VeldaTor
 
                 using (connect)
                 {
-                    using (SQLiteCommand retrieveDBAircraft = new SQLiteCommand(connect))
+                    using (SQLiteCommand command = new SQLiteCommand(connect))
                     {
                         connect.Open();
                         connect.ChangePassword(Password);
-                        retrieveDBAircraft.CommandText = createTable;
-                        retrieveDBAircraft.ExecuteNonQuery();
+                        command.CommandText = createTable;
+                        command.ExecuteNonQuery();
 
-                        int id = 0;
+                        int rowsSinceStep = 0;
 
                         using (SQLiteTransaction transaction = connect.BeginTransaction())
                         {
-                            retrieveDBAircraft.CommandText = "INSERT INTO " + simulator + " (AircraftType, Title, Model, Publisher) Values(?,?,?,?)";
+                            command.CommandText = "INSERT INTO " + simulator + " (AircraftType, Title, Model, Publisher) Values(?,?,?,?)";
 
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
-                            retrieveDBAircraft.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
+                            command.Parameters.Add(new SQLiteParameter(System.Data.DbType.String));
                           
 
 
@@ -1115,17 +1115,17 @@ namespace VeldaTor
                                 data.Variations.Sort();
                                 foreach (String variation in data.Variations)
                                 {
-                                    retrieveDBAircraft.Parameters[0].Value = data.Type;
-                                    retrieveDBAircraft.Parameters[1].Value = variation;
-                                    retrieveDBAircraft.Parameters[2].Value = data.Model;
-                                    retrieveDBAircraft.Parameters[3].Value = data.Publisher;                                                          
-                                    retrieveDBAircraft.ExecuteNonQuery();
-                                    id++;
+                                    command.Parameters[0].Value = data.Type;
+                                    command.Parameters[1].Value = variation;
+                                    command.Parameters[2].Value = data.Model;
+                                    command.Parameters[3].Value = data.Publisher;                                                          
+                                    command.ExecuteNonQuery();
+                                    rowsSinceStep++;
 
-                                    if (10 <= id)
+                                    if (10 <= rowsSinceStep)
                                     {
                                         indicator.Invoke(new Action(() => { indicator.Increment(); }));
-                                        id = 0;
+                                        rowsSinceStep = 0;
                                     }
                                 }
                             }
@@ -1177,7 +1177,7 @@ namespace VeldaTor
         /// </summary>
         private static List<String> GetFlyList(String simulator)
         {
-            List<String> toRet = new List<String>();
+            List<String> types = new List<String>();
 
             try
             {
@@ -1240,14 +1240,14 @@ namespace VeldaTor
                     if (node.SelectSingleNode("Name").InnerText.Equals(simulator))
                     {
                         foreach (XmlNode inner in node.SelectNodes("Type"))
-                            toRet.Add(inner.InnerText);
+                            types.Add(inner.InnerText);
                     }
                       
                 }
             }
             catch { }
 
-            return toRet;
+            return types;
         }
         /// <summary>
         /// Only the two reciprocating engine codes count as piston. Every other code, including
