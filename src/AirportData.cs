@@ -60,7 +60,7 @@ namespace VeldaTor
         /// event lets only one waiter through) and sets it again when done, so paging and
         /// searching never see a half-replaced list.
         /// </summary>
-        private AutoResetEvent IsSorting = new AutoResetEvent(true);
+        private AutoResetEvent AirportsLock = new AutoResetEvent(true);
 
         /// <summary>
         /// Fixed when the list is loaded; sorting reorders the list but never changes its length,
@@ -114,20 +114,19 @@ namespace VeldaTor
         /// </summary>
         public List<AirportData> GetAirports(int offset)
         {
-            IsSorting.WaitOne();
-            IsSorting.Reset();
+            AirportsLock.WaitOne();
+            AirportsLock.Reset();
 
             int startIndex = offset;
-            // Despite its name this is the exclusive end index, capped at the airport count so the
-            // last page can be short.
-            int count = Math.Min(offset + SEND_BATCH_SIZE, AirportCount);
+            // The exclusive end index, capped at the airport count so the last page can be short.
+            int endIndex = Math.Min(offset + SEND_BATCH_SIZE, AirportCount);
 
             List<AirportData> toSend = new List<AirportData>();
 
-            for (int i = startIndex; i < count; i++)
+            for (int i = startIndex; i < endIndex; i++)
                 toSend.Add(Airports[i]);
 
-            IsSorting.Set();
+            AirportsLock.Set();
 
             return toSend;
         }
@@ -138,8 +137,8 @@ namespace VeldaTor
         /// </summary>
         public int GetOffset(string column, string value)
         {
-            IsSorting.WaitOne();
-            IsSorting.Reset();
+            AirportsLock.WaitOne();
+            AirportsLock.Reset();
 
             int offset = -1;
 
@@ -170,7 +169,7 @@ namespace VeldaTor
                 }
             }
 
-            IsSorting.Set();
+            AirportsLock.Set();
 
             return offset;
         }
@@ -309,8 +308,8 @@ namespace VeldaTor
         /// </summary>
         public void SortAirports(string sortBy)
         {
-            IsSorting.WaitOne();
-            IsSorting.Reset();
+            AirportsLock.WaitOne();
+            AirportsLock.Reset();
 
             // sort for selected column
             switch (sortBy)
@@ -362,7 +361,7 @@ namespace VeldaTor
                     break;
             }
 
-            IsSorting.Set();
+            AirportsLock.Set();
         }
 
         /// <summary>
