@@ -60,27 +60,27 @@ namespace VeldaTor
         public string ToForeFlightMessage()
         {
             // Data must match latest definition in xtraffic.xsd file
-            string q = ",";
+            string delimiter = ",";
             string ident = "XTRAFFICTalvaTixX";
             StringBuilder buf = new StringBuilder();
 
-            buf.Append(ident + q);
-            buf.Append(Id.ToString() + q);
+            buf.Append(ident + delimiter);
+            buf.Append(Id.ToString() + delimiter);
 
             // The numbers use the invariant culture, so a comma decimal separator never shifts
             // the comma-separated fields.
-            buf.Append(Latitude.ToString("F5", CultureInfo.InvariantCulture) + q);
-            buf.Append(Longitude.ToString("F5", CultureInfo.InvariantCulture) + q);
-            buf.Append(Altitude.ToString("F1", CultureInfo.InvariantCulture) + q); // Specify for correct alt
-            buf.Append(VerticalVelocity.ToString("F1", CultureInfo.InvariantCulture) + q); // w/sign
+            buf.Append(Latitude.ToString("F5", CultureInfo.InvariantCulture) + delimiter);
+            buf.Append(Longitude.ToString("F5", CultureInfo.InvariantCulture) + delimiter);
+            buf.Append(Altitude.ToString("F1", CultureInfo.InvariantCulture) + delimiter); // Specify for correct alt
+            buf.Append(VerticalVelocity.ToString("F1", CultureInfo.InvariantCulture) + delimiter); // w/sign
             // The aircraft counts as airborne only when it is more than 10 units above the ground.
             // Exactly 10 counts as ground.
-            buf.Append((Altitude - GroundAltitude > 10.0 ? 1 : 0) + q); // 1 = air, 0 = ground
+            buf.Append((Altitude - GroundAltitude > 10.0 ? 1 : 0) + delimiter); // 1 = air, 0 = ground
 
             // HeadingTrue is held in radians and sent in degrees. For example, 1.5708 becomes
             // "90.00".
-            buf.Append(Utilities.RadiansToDegrees(HeadingTrue).ToString("F2", CultureInfo.InvariantCulture) + q); // 90.00
-            buf.Append(AirSpeedTrue.ToString("F1", CultureInfo.InvariantCulture) + q); // KTAS
+            buf.Append(Utilities.RadiansToDegrees(HeadingTrue).ToString("F2", CultureInfo.InvariantCulture) + delimiter); // 90.00
+            buf.Append(AirSpeedTrue.ToString("F1", CultureInfo.InvariantCulture) + delimiter); // KTAS
             buf.Append(TailNumber); // Tail number, call sign, or flight number
 
             return buf.ToString();

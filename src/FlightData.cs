@@ -29,10 +29,10 @@ namespace VeldaTor
         {
             if (approach != null) // we have an approach
             {
-                double _LocToPlaneDistance = Utilities.GreatCircleDistance(approach.LocalizerLatitude, approach.LocalizerLongitude, Latitude, Longitude);
+                double localizerToPlaneDistance = Utilities.GreatCircleDistance(approach.LocalizerLatitude, approach.LocalizerLongitude, Latitude, Longitude);
                 // Distance past the offset point, floored at -1 so an aircraft beyond it reports
                 // -1 rather than a growing negative value.
-                ApproachDistance = (float)System.Math.Max(-1.0, (_LocToPlaneDistance - approach.OffsetDistance));
+                ApproachDistance = (float)System.Math.Max(-1.0, (localizerToPlaneDistance - approach.OffsetDistance));
             }
             else // no approach selected
                 ApproachDistance = float.MaxValue;
@@ -77,17 +77,17 @@ namespace VeldaTor
                 <gs> = Groundspeed in meters per second
             */
 
-            string delimeter = ",";
-            string DeviceName = "XGPSTalvaTixX";
+            string delimiter = ",";
+            string deviceName = "XGPSTalvaTixX";
 
             System.Text.StringBuilder message = new System.Text.StringBuilder();
 
-            message.Append(DeviceName + delimeter);
-            message.Append(Longitude.ToString("F5", CultureInfo.InvariantCulture) + delimeter);
-            message.Append(Latitude.ToString("F5", CultureInfo.InvariantCulture) + delimeter);
+            message.Append(deviceName + delimiter);
+            message.Append(Longitude.ToString("F5", CultureInfo.InvariantCulture) + delimiter);
+            message.Append(Latitude.ToString("F5", CultureInfo.InvariantCulture) + delimiter);
             // Altitude is held in feet and the sentence wants meters.
-            message.Append(Utilities.FeetToMeters(Altitude).ToString("F1", CultureInfo.InvariantCulture) + delimeter);
-            message.Append(TrueTrack.ToString("F3", CultureInfo.InvariantCulture) + delimeter);
+            message.Append(Utilities.FeetToMeters(Altitude).ToString("F1", CultureInfo.InvariantCulture) + delimiter);
+            message.Append(TrueTrack.ToString("F3", CultureInfo.InvariantCulture) + delimiter);
             // Ground speed is sent as stored, so it must already be in meters per second.
             message.Append(GroundSpeed.ToString("F1", CultureInfo.InvariantCulture));
 
@@ -107,16 +107,16 @@ namespace VeldaTor
                     <roll> = Roll attitude of the vehicle in degrees, positive is right wing down
             */
 
-            string delimeter = ",";
-            string DeviceName = "XATTTalvaTixX";
+            string delimiter = ",";
+            string deviceName = "XATTTalvaTixX";
 
             System.Text.StringBuilder message = new System.Text.StringBuilder();
 
-            message.Append(DeviceName + delimeter);
+            message.Append(deviceName + delimiter);
             // Heading, pitch and roll are held in radians here and XATT wants degrees; HeadingTrue
             // in ToMessage is sent unconverted.
-            message.Append(Utilities.RadiansToDegrees(HeadingTrue).ToString("F2", CultureInfo.InvariantCulture) + delimeter);
-            message.Append(Utilities.RadiansToDegrees(Pitch).ToString("F1", CultureInfo.InvariantCulture) + delimeter);
+            message.Append(Utilities.RadiansToDegrees(HeadingTrue).ToString("F2", CultureInfo.InvariantCulture) + delimiter);
+            message.Append(Utilities.RadiansToDegrees(Pitch).ToString("F1", CultureInfo.InvariantCulture) + delimiter);
             message.Append(Utilities.RadiansToDegrees(Roll).ToString("F1", CultureInfo.InvariantCulture));
 
             return message.ToString();

@@ -72,10 +72,10 @@ namespace VeldaTor
         /// </summary>
         private void SendCallBack(IAsyncResult result)
         {
-            Socket so = result.AsyncState as Socket;
+            Socket socket = result.AsyncState as Socket;
             try
             {
-                so.EndSendTo(result);
+                socket.EndSendTo(result);
             }
             catch (Exception e)
             {

@@ -46,14 +46,14 @@ namespace VeldaTor
             {
                 Listener = new UdpClient(51000); // static port used for discovery 51000
 
-                IPEndPoint _RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, 51000); // remote ip
+                IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 51000); // remote ip
 
                 while (!shutdown)
                 {
                     // Blocks until a request arrives; the loop ends either through Abort or
                     // through the exception raised when Shutdown closes the listener, both caught
                     // below.
-                    byte[] receivedData = Listener.Receive(ref _RemoteIpEndPoint);
+                    byte[] receivedData = Listener.Receive(ref remoteEndPoint);
 
                     string outdatedVersion;
 
@@ -62,13 +62,13 @@ namespace VeldaTor
                     {
                         // The reply goes to the sender's address but always on port 51002,
                         // whatever port it sent from.
-                        _RemoteIpEndPoint.Port = 51002; // listener on client is static at 51002
+                        remoteEndPoint.Port = 51002; // listener on client is static at 51002
 
                         // use a new socket instead of the udp listener so we can disable fragmentation
-                        Socket ListenerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                        ListenerSocket.DontFragment = true;
-                        ListenerSocket.SendTo(Identifier, _RemoteIpEndPoint);
-                        ListenerSocket.Close();
+                        Socket replySocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                        replySocket.DontFragment = true;
+                        replySocket.SendTo(Identifier, remoteEndPoint);
+                        replySocket.Close();
                     }
                     else // outdated version of the app
                         parent.BeginInvoke(new Action(() => { parent.AppendToOutput("Received request from outdated version " + outdatedVersion + " of TalvaTixX app. Please update to the latest version."); }));
