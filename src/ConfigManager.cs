@@ -101,22 +101,22 @@ namespace VeldaTor
         /// </summary>
         public static void SetLaunchWithFlightSim(string simulator, bool launchAtStart)
         {
-            string userAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string launchFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             switch (simulator)
             {
-                case "P3Dv3": userAppDataPath += @"\Lockheed Martin\Prepar3D v3\exe.xml"; break;
-                case "P3Dv4": userAppDataPath += @"\Lockheed Martin\Prepar3D v4\exe.xml"; break;
-                case "P3Dv5": userAppDataPath += @"\Lockheed Martin\Prepar3D v5\exe.xml"; break;
+                case "P3Dv3": launchFilePath += @"\Lockheed Martin\Prepar3D v3\exe.xml"; break;
+                case "P3Dv4": launchFilePath += @"\Lockheed Martin\Prepar3D v4\exe.xml"; break;
+                case "P3Dv5": launchFilePath += @"\Lockheed Martin\Prepar3D v5\exe.xml"; break;
                 default: return;
             }
 
             // An existing file is edited even when disabling, so the entry is kept but marked
             // Disabled; a missing file is only created when enabling.
-            if (File.Exists(userAppDataPath)) // launch file exists so try to update it
-                EditLaunchFile(userAppDataPath, launchAtStart);
+            if (File.Exists(launchFilePath)) // launch file exists so try to update it
+                EditLaunchFile(launchFilePath, launchAtStart);
 
             else if (launchAtStart) // launch file doesn't exist, and we have been asked to create it
-                CreateLaunchFile(userAppDataPath);
+                CreateLaunchFile(launchFilePath);
         }
 
         public static void SetLaunchWithXPlane(string path, bool launchAtStart)
@@ -134,8 +134,8 @@ namespace VeldaTor
                     // Create file to write to.
                     using (StreamWriter streamWriter = new StreamWriter(filePath))
                     {
-                        string pathtowrite = '"' + Application.ExecutablePath + '"';
-                        streamWriter.Write(pathtowrite);
+                        string pathToWrite = '"' + Application.ExecutablePath + '"';
+                        streamWriter.Write(pathToWrite);
                     }
                 }
                 catch { }
@@ -161,8 +161,8 @@ namespace VeldaTor
                     // Create file to write to.
                     using (StreamWriter streamWriter = new StreamWriter(filePath))
                     {
-                        string pathtowrite = '"' + Application.ExecutablePath + '"';
-                        streamWriter.Write(pathtowrite);
+                        string pathToWrite = '"' + Application.ExecutablePath + '"';
+                        streamWriter.Write(pathToWrite);
                     }
                 }
                 catch { }
@@ -218,7 +218,7 @@ namespace VeldaTor
                 addonNode.AppendChild(nameNode);
 
                 XmlNode disableNode = doc.CreateElement("Disabled");
-                disableNode.InnerText = launchAtStart ? "False" : "True"; ;
+                disableNode.InnerText = launchAtStart ? "False" : "True";
                 addonNode.AppendChild(disableNode);
 
                 XmlNode manualNode = doc.CreateElement("ManualLoad");

@@ -22,15 +22,15 @@ namespace VeldaTor
                     document.XmlResolver = null;
                     document.Load(PresetsSavePath);
                     XmlNodeList nodeList = document.DocumentElement.SelectNodes("presetdata/METAR");
-                    List<string> packet = new List<string>();
+                    List<string> names = new List<string>();
                     for (int i = 0; i < nodeList.Count; i++)
                     {
                         XmlNode nodeChild = nodeList[i];
                         XmlNode nameNode = nodeChild.SelectSingleNode("name");
-                        packet.Add(nameNode.InnerText);
+                        names.Add(nameNode.InnerText);
                     }
 
-                    return packet;
+                    return names;
                 }
                 else
                     return null;
@@ -334,7 +334,7 @@ namespace VeldaTor
             }
         }
 
-        public static List<WeatherPresetData> GetPresets(string simulator, out string exception)
+        public static List<WeatherPresetData> GetPresets(string simulator, out string error)
         {
             try
             {
@@ -354,19 +354,19 @@ namespace VeldaTor
                     {
                         DataContractSerializer ser = new DataContractSerializer(typeof(List<WeatherPresetData>));
                         List<WeatherPresetData> list = (List<WeatherPresetData>)ser.ReadObject(fs);
-                        exception = string.Empty;
+                        error = string.Empty;
                         return list;
                     }
                 }
                 else
-                    exception = "Weather quick settings file not found";
+                    error = "Weather quick settings file not found";
 
                 return null;
             }
-            catch (Exception ex) { exception = ex.Message; return null; }
+            catch (Exception ex) { error = ex.Message; return null; }
         }
 
-        public static bool SavePreset(string simulator, string name, WeatherState weather, int grdAltitude)
+        public static bool SavePreset(string simulator, string name, WeatherState weather, int groundAltitude)
         {
             try
             {
@@ -402,7 +402,7 @@ namespace VeldaTor
 
                 WeatherPresetData data = new WeatherPresetData();
                 data.Name = name;
-                data.GroundAlt = grdAltitude;
+                data.GroundAlt = groundAltitude;
                 data.Weather = weather;
                 presets.Add(data);
 
