@@ -382,7 +382,8 @@ namespace VeldaTor.Tests
                 Assert.True(ProgramFixture.Wait(() => Math.Abs(SimNumber("Plane Altitude", "feet") - 437.1) < 0.01, 10000));
 
                 tablet.Send("repositionlatlong", "47.5::-122.3::3000::0");
-                Assert.True(ProgramFixture.Wait(() => SimNumber("Plane Altitude", "feet") == 3000, 5000));
+                // The altitude is written before the latitude, so the test waits for both.
+                Assert.True(ProgramFixture.Wait(() => SimNumber("Plane Altitude", "feet") == 3000 && SimNumber("Plane Latitude", "degrees") >= 47.5, 5000));
                 Assert.InRange(SimNumber("Plane Latitude", "degrees"), 47.5, 47.51);
             }
         }
