@@ -475,7 +475,7 @@ namespace VeldaTor
         /// </summary>
         private static byte ProcessELITEWX(double visibility, string wxString, out byte precType, out int mightIce)
         {
-            int addlData = Utilities.StatuteMilesToMeters(3) > visibility ? 10 : 0;
+            int typePenalty = Utilities.StatuteMilesToMeters(3) > visibility ? 10 : 0;
             var iceRegex = new Regex("(FZ)|(SH)|(TS)|(DZ)|(RA)|(GR)|(GS)|(IC)|(PL)|(SG)|(SN)");
             mightIce = iceRegex.Match(wxString).Success ? 1 : 0;
             if (wxString.Contains("TS"))
@@ -487,45 +487,45 @@ namespace VeldaTor
                 switch(first)
                 {
                     case '+':
-                        return (byte)(90 + addlData);
+                        return (byte)(90 + typePenalty);
                     case '-':
-                        return (byte)(30 + addlData);
+                        return (byte)(30 + typePenalty);
                     default:
-                        return (byte)(60 + addlData);
+                        return (byte)(60 + typePenalty);
                 }  
             }
             var regex = new Regex("(FG)|(BR)|(DU)|(SA)|(VA)|(HZ)|(FU)|(PY)");
-            addlData = regex.Match(wxString).Success ? -10 : addlData;
-            int baseV, offV;
+            typePenalty = regex.Match(wxString).Success ? -10 : typePenalty;
+            int baseIntensity, modifier;
             if (wxString.Contains("RA"))
             {
                 precType = 1;
-                baseV = 75;
-                offV = 15;
+                baseIntensity = 75;
+                modifier = 15;
             }
             else if(wxString.Contains("SH"))
             {
                 precType = 1;
-                baseV = 50;
-                offV = 10;
+                baseIntensity = 50;
+                modifier = 10;
             }
             else if(wxString.Contains("DZ"))
             {
                 precType = 1;
-                baseV = 30;
-                offV = 10;
+                baseIntensity = 30;
+                modifier = 10;
             }
             else if(wxString.Contains("SN"))
             {
                 precType = 2;
-                baseV = 75;
-                offV = 15;
+                baseIntensity = 75;
+                modifier = 15;
             }
             else if(wxString.Contains("SG"))
             {
                 precType = 2;
-                baseV = 30;
-                offV = 10;
+                baseIntensity = 30;
+                modifier = 10;
             }
             else
             {
@@ -536,11 +536,11 @@ namespace VeldaTor
             switch(firstElm)
             {
                 case '+':
-                    return (byte)(baseV + offV + addlData);
+                    return (byte)(baseIntensity + modifier + typePenalty);
                 case '-':
-                    return (byte)(baseV - offV + addlData);
+                    return (byte)(baseIntensity - modifier + typePenalty);
                 default:
-                    return (byte)(baseV + addlData);
+                    return (byte)(baseIntensity + typePenalty);
             }
         }
 
@@ -549,7 +549,7 @@ namespace VeldaTor
         /// </summary>
         private static byte ProcessWX(double visibility, string wxString, out byte isStorm, out int mightIce)
         {
-            int addlData = Utilities.StatuteMilesToMeters(3) > visibility ? 10 : 0;
+            int typePenalty = Utilities.StatuteMilesToMeters(3) > visibility ? 10 : 0;
             var iceRegex = new Regex("(FZ)|(SH)|(TS)|(DZ)|(RA)|(GR)|(GS)|(IC)|(PL)|(SG)|(SN)");
             mightIce = iceRegex.Match(wxString).Success ? 1 : 0;
             if (wxString.Contains("TS"))
@@ -559,31 +559,31 @@ namespace VeldaTor
                 switch (first)
                 {
                     case '+':
-                        return (byte)(90 + addlData);
+                        return (byte)(90 + typePenalty);
                     case '-':
-                        return (byte)(30 + addlData);
+                        return (byte)(30 + typePenalty);
                     default:
-                        return (byte)(60 + addlData);
+                        return (byte)(60 + typePenalty);
                 }
             }
             isStorm = 0;
             var regex = new Regex("(FG)|(BR)|(DU)|(SA)|(VA)|(HZ)|(FU)|(PY)");
-            addlData = regex.Match(wxString).Success ? -10 : addlData;
-            int baseV, offV;
+            typePenalty = regex.Match(wxString).Success ? -10 : typePenalty;
+            int baseIntensity, modifier;
             if (wxString.Contains("RA"))
             {
-                baseV = 75;
-                offV = 15;
+                baseIntensity = 75;
+                modifier = 15;
             }
             else if (wxString.Contains("SH"))
             {
-                baseV = 50;
-                offV = 10;
+                baseIntensity = 50;
+                modifier = 10;
             }
             else if (wxString.Contains("DZ"))
             {
-                baseV = 30;
-                offV = 10;
+                baseIntensity = 30;
+                modifier = 10;
             }
             else
             {
@@ -593,11 +593,11 @@ namespace VeldaTor
             switch (firstElm)
             {
                 case '+':
-                    return (byte)(baseV + offV + addlData);
+                    return (byte)(baseIntensity + modifier + typePenalty);
                 case '-':
-                    return (byte)(baseV - offV + addlData);
+                    return (byte)(baseIntensity - modifier + typePenalty);
                 default:
-                    return (byte)(baseV + addlData);
+                    return (byte)(baseIntensity + typePenalty);
             }
         }
     }
