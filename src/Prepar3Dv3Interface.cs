@@ -1534,7 +1534,7 @@ namespace VeldaTor
             }
         }
 
-        private void OnReceiveData(SimConnect send, SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
+        private void OnReceiveData(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
         {
             switch ((DATA_REQUESTS)data.dwRequestID)
             {
@@ -1646,7 +1646,7 @@ namespace VeldaTor
                     // feet-per-second units requested for those variables. For example, VS0 80 and
                     // VS1 90 give max(104, 110.7) = 110.7. Reposition writes this as body Z
                     // velocity.
-                    SelectedAircraft.ApproachSpeed = Math.Max((double)(aircraftStruct.vs0 * 1.3), (double)(aircraftStruct.vs1 * 1.23));
+                    SelectedAircraft.ApproachSpeed = Math.Max(aircraftStruct.vs0 * 1.3, aircraftStruct.vs1 * 1.23);
                     SelectedAircraft.StaticHeight = aircraftStruct.staticHeight;
                     SelectedAircraft.StaticPitch = aircraftStruct.staticPitch;
                     // When the engine count changes, the engine failure list is rebuilt and
@@ -1681,7 +1681,6 @@ namespace VeldaTor
                 }
                 case DATA_REQUESTS.TIME:
                 {
-                    TimeStruct timeStruct = (TimeStruct)data.dwData[0];
                     return;
                 }
                 case DATA_REQUESTS.APPROACH:
