@@ -4,8 +4,8 @@ using Xunit;
 namespace VeldaTor.Tests
 {
     /// <summary>
-    /// The airport browser's data (J13) in each simulator's database file, as ConnectionEstablished
-    /// opens it; the simulator tests drive the same through the tablet and reposition on it (J14).
+    /// The airport browser's data in each simulator's database file, as ConnectionEstablished
+    /// opens it; the simulator tests drive the same through the tablet and reposition on it.
     /// </summary>
     [Collection("Program")]
     public class AirportTests

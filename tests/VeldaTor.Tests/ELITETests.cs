@@ -4,7 +4,7 @@ using Xunit;
 namespace VeldaTor.Tests
 {
     /// <summary>
-    /// ELITE's jobs (PluginSimulatorTests) on the ELITE stand-in. ELITE has no ForeFlight broadcast
+    /// ELITE's tests (PluginSimulatorTests) on the ELITE stand-in. ELITE has no ForeFlight broadcast
     /// (VeldaTorForm hides it) and no aircraft change (VeldaTorForm.ChangeAircraft has no ELITE case).
     /// </summary>
     [Collection("Program")]

@@ -13,8 +13,8 @@ using Xunit;
 namespace VeldaTor.Tests
 {
     /// <summary>
-    /// The jobs that reach outside addresses, pointed at this machine through the settings: the
-    /// update check (J2), ForeFlight (J8) and real weather from the METAR service stand-in (J17).
+    /// The update check, its manifest address pointed at this machine through the setting;
+    /// ForeFlight and real weather are tested with each simulator.
     /// </summary>
     [Collection("Program")]
     public class OutsideTests

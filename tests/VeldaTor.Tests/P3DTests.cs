@@ -15,7 +15,7 @@ using Xunit;
 namespace VeldaTor.Tests
 {
     /// <summary>
-    /// The Prepar3D jobs, run through the program and Prepar3Dv3Interface on the Prepar3D stand-in
+    /// Prepar3D, driven through the program and Prepar3Dv3Interface on the Prepar3D stand-in
     /// (stubs/Prepar3D), whose state the tests read as a SimConnect client would.
     /// </summary>
     [Collection("Program")]

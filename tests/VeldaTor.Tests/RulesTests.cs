@@ -3,7 +3,7 @@ using Xunit;
 namespace VeldaTor.Tests
 {
     /// <summary>
-    /// Rules the jobs rest on, checked on the classes themselves.
+    /// Rules the program rests on, checked on the classes themselves.
     /// </summary>
     public class RulesTests
     {

@@ -15,7 +15,7 @@ using Xunit;
 namespace VeldaTor.Tests
 {
     /// <summary>
-    /// The jobs X-Plane and ELITE share, run through the program on a simulator stand-in (see
+    /// What X-Plane and ELITE share, driven through the program on a simulator stand-in (see
     /// the README): each family's test class derives from this one.
     /// </summary>
     public abstract class PluginSimulatorTests
