@@ -27,9 +27,9 @@ namespace VeldaTor
         {
             // The far point lies 15 distance units (the unit GreatCirclePosition uses) from the
             // localizer along Heading.
-            var FarPosition = Utilities.GreatCirclePosition(LocalizerLatitude, LocalizerLongitude, Heading, 15);
-            FarLatitude = FarPosition.latitude;
-            FarLongitude = FarPosition.longitude;
+            var farPosition = Utilities.GreatCirclePosition(LocalizerLatitude, LocalizerLongitude, Heading, 15);
+            FarLatitude = farPosition.latitude;
+            FarLongitude = farPosition.longitude;
 
             var bearing = Utilities.GreatCircleBearing(GlideSlopeLatitude, GlideSlopeLongitude, LocalizerLatitude, LocalizerLongitude);
             var distance = Utilities.GreatCircleDistance(LocalizerLatitude, LocalizerLongitude, GlideSlopeLatitude, GlideSlopeLongitude);

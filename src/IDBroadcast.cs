@@ -35,7 +35,7 @@ namespace VeldaTor
             string restOfString = "::" + parent.ServerVersion + "::" + ((int)parent.ServerType).ToString();
             Identifier = Encoding.ASCII.GetBytes(System.Net.Dns.GetHostName() + restOfString);
 
-            // start listening for client connection attempts via identifer
+            // start listening for client connection attempts via identifier
             ListenerThread = new Thread(Listen);
             ListenerThread.Start();
         }

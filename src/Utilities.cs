@@ -145,7 +145,7 @@ namespace VeldaTor
         /// <summary>
         /// Calculates the latitude of a new point, given a starting latitude, distance, and bearing
         /// </summary>
-        /// <param name="startingLatitude">The starting latude in radians</param>
+        /// <param name="startingLatitude">The starting latitude in radians</param>
         /// <param name="distanceRadians">angular distance in radians</param>
         /// <param name="heading">heading in radians</param>
         /// <returns>The new latitude point, as a double in radians</returns>
@@ -162,7 +162,7 @@ namespace VeldaTor
         /// <summary>
         /// Calculates the longitude of a new point, given a starting latitude, distance, and bearing
         /// </summary>
-        /// <param name="startingLatitude">The starting latude in radians</param>
+        /// <param name="startingLatitude">The starting latitude in radians</param>
         /// <param name="newLatitude">The computed latitude, using great circle distance, in radians</param>
         /// <param name="startingLongitude">The starting longitude in radians</param>
         /// <param name="distanceRadians">angular distance in radians</param>

@@ -225,8 +225,8 @@ namespace VeldaTor
 
         public void ChangeAirspeed(string message, Client client)
         {
-            double indicatedAirspeed = double.Parse(message);
-            Simulator.ChangeAirspeed(indicatedAirspeed, client);
+            double airspeed = double.Parse(message);
+            Simulator.ChangeAirspeed(airspeed, client);
         }
 
         public void ChangeHeading(string message, Client client)
@@ -524,8 +524,8 @@ namespace VeldaTor
                 int year = now.Year;
                 year = DateTime.IsLeapYear(year) ? year - 1 : year; // Use a non-leap year for the day of year conversion
                 var newYear = new DateTime(year, 1, 1);
-                var simzuludate = newYear.AddDays(Simulator.LocalDayOfYear - 1);
-                Server.Send("time>>" + Simulator.LocalTimeInSeconds + "::" + Simulator.TimeOffsetInSeconds + "::" + simzuludate.Month + "::" + simzuludate.Day, client);
+                var simLocalDate = newYear.AddDays(Simulator.LocalDayOfYear - 1);
+                Server.Send("time>>" + Simulator.LocalTimeInSeconds + "::" + Simulator.TimeOffsetInSeconds + "::" + simLocalDate.Month + "::" + simLocalDate.Day, client);
             }
         }
 
