@@ -427,9 +427,7 @@ namespace VeldaTor
         {
             if (Server != null)
             {
-                StringBuilder builder = new StringBuilder("availableaircraft>>");
-                builder.Append(AvailableAircraft);
-                Server.Send(builder.ToString(), client);
+                Server.Send("availableaircraft>>" + AvailableAircraft, client);
             }
         }
 
@@ -459,8 +457,7 @@ namespace VeldaTor
                 FlightData data = Simulator.History.GetLastFrame();
                 if (data != null)
                 {
-                    string message = "flight>>" + data.ToMessage(ComponentDelimiter[0]);
-                    Server.Send(message, client);
+                    Server.Send("flight>>" + data.ToMessage(ComponentDelimiter[0]), client);
                 }
             }
         }
@@ -511,8 +508,7 @@ namespace VeldaTor
         {
             if (Server != null)
             {
-                StringBuilder weatherMsg = new StringBuilder("metarerror>>" + Simulator.UsingLiveWeather);
-                Server.Send(weatherMsg.ToString(), client);
+                Server.Send("metarerror>>" + Simulator.UsingLiveWeather, client);
             }
         }
 
@@ -556,8 +552,7 @@ namespace VeldaTor
         {
             if (Server != null)
             {
-                string msg = "failures>>" + Simulator.Failures.ToMessage();
-                Server.Send(msg, client);
+                Server.Send("failures>>" + Simulator.Failures.ToMessage(), client);
             }
         }
 
@@ -648,8 +643,7 @@ namespace VeldaTor
         {
             if (Server != null)
             {
-                string message = "flight>>" + data.ToMessage(ComponentDelimiter[0]);
-                Server.Send(message, null);
+                Server.Send("flight>>" + data.ToMessage(ComponentDelimiter[0]), null);
             }
         }
 
@@ -705,8 +699,7 @@ namespace VeldaTor
         {
             if (Server != null)
             {
-                string message = "playback>>" + state;
-                Server.Send(message, null);
+                Server.Send("playback>>" + state, null);
             }
         }
 
@@ -716,8 +709,7 @@ namespace VeldaTor
 
             if (Server != null)
             {
-                string message = "clear";
-                Server.Send(message, null);
+                Server.Send("clear", null);
             }
         }
 
@@ -725,8 +717,7 @@ namespace VeldaTor
         {
             if (Server != null)
             {
-                string message = "playback>>length" + ItemDelimiter[0] + time;
-                Server.Send(message, null);
+                Server.Send("playback>>length" + ItemDelimiter[0] + time, null);
             }
         }
         #endregion
@@ -745,8 +736,7 @@ namespace VeldaTor
                 }
             }
             // Notify client of result of save
-            string message = "wxfilename>>" + (isValidFilename && saved);
-            Server.Send(message, client);
+            Server.Send("wxfilename>>" + (isValidFilename && saved), client);
         }
 
         public void LoadWeatherPreset(string name, Client client)
@@ -797,8 +787,7 @@ namespace VeldaTor
             }
 
             // Notify client of result of save
-            string message = "filename>>" + (isValidFilename && saved);
-            Server.Send(message, client);
+            Server.Send("filename>>" + (isValidFilename && saved), client);
         }
 
         public void LoadFlight(string name, Client client)
@@ -927,8 +916,7 @@ namespace VeldaTor
         {
             if (Server != null)
             {
-                string message = "start";
-                Server.Send(message, null);
+                Server.Send("start", null);
             }
         }
 
@@ -936,8 +924,7 @@ namespace VeldaTor
         {
             if (Server != null)
             {
-                string message = "stop";
-                Server.Send(message, null);
+                Server.Send("stop", null);
             }
         }
 
@@ -946,8 +933,7 @@ namespace VeldaTor
             AppendToOutput("Crash!");
             if (Server != null)
             {
-                string message = "crashed";
-                Server.Send(message, null);
+                Server.Send("crashed", null);
             }
         }
 
@@ -956,8 +942,7 @@ namespace VeldaTor
             AppendToOutput("Flight Reset!");
             if (Server != null)
             {
-                string message = "reset";
-                Server.Send(message, null);
+                Server.Send("reset", null);
             }
         }
 
@@ -965,8 +950,7 @@ namespace VeldaTor
         {
             if (Server != null)
             {
-                string message = "repos";
-                Server.Send(message, null);
+                Server.Send("repos", null);
             }
         }
 
@@ -974,8 +958,7 @@ namespace VeldaTor
         {
             if (Server != null)
             {
-                string message = "updating>>" + status;
-                Server.Send(message, client);
+                Server.Send("updating>>" + status, client);
             }
         }
 
