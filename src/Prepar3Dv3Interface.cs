@@ -1675,8 +1675,7 @@ namespace VeldaTor
                 case DATA_REQUESTS.GROUND_ALT:
                 {
                     GroundAltitudeStruct groundAltitudeStruct = (GroundAltitudeStruct)data.dwData[0];
-                    double alt = Utilities.MetersToFeet(groundAltitudeStruct.altitude);
-                    SetAboveGroundAltitude(alt);
+                    SetAboveGroundAltitude(Utilities.MetersToFeet(groundAltitudeStruct.altitude));
                     return;
                 }
                 case DATA_REQUESTS.TIME:

@@ -155,8 +155,7 @@ namespace VeldaTor
             // in -π/2..π/2.
             var b = Math.Sin(startingLatitude) * Math.Cos(distanceRadians);
             var c = Math.Cos(startingLatitude) * Math.Sin(distanceRadians) * Math.Cos(heading);
-            double latitude = Math.Asin(b + c);
-            return latitude;
+            return Math.Asin(b + c);
         }
 
         /// <summary>
@@ -174,9 +173,7 @@ namespace VeldaTor
             var b = Math.Cos(distanceRadians) - Math.Sin(startingLatitude) * Math.Sin(newLatitude);
             // The longitude is not wrapped, so a point that crosses the antimeridian can come back
             // outside -π..π.
-            double longitude = startingLongitude + Math.Atan2(a, b);
-
-            return longitude;
+            return startingLongitude + Math.Atan2(a, b);
         }
 
         /// <summary>
@@ -322,8 +319,7 @@ namespace VeldaTor
             // into a natural log. For example, T=20 and RH=50 give about 9.3 °C. RH=0 gives
             // -infinity from the log.
             double LOGRH = (Math.Log10(RH) - 2) / 0.4343 + (17.62 * T) / (243.12 + T);
-            double result = 243.12 * LOGRH / (17.62 - LOGRH);
-            return result;
+            return 243.12 * LOGRH / (17.62 - LOGRH);
         }
 
         public static double GetSeaLevelQNH(double QNH, double T, double elevation)
@@ -333,9 +329,7 @@ namespace VeldaTor
 
             var delta = Math.Pow(Math.E, -elevation / (kelvin * 29.263));
 
-            double result;
-            result = Math.Round(hpa / delta * 0.02953, 2);
-            return result;
+            return Math.Round(hpa / delta * 0.02953, 2);
         }
 
         public static double ComplexParse(string input)
@@ -467,8 +461,7 @@ namespace VeldaTor
             {
                 serializer.WriteObject(stream, source);
                 stream.Seek(0, SeekOrigin.Begin);
-                var result = (T)serializer.ReadObject(stream);
-                return result;
+                return (T)serializer.ReadObject(stream);
             }
         }
     }
