@@ -810,7 +810,6 @@ namespace VeldaTor
                     // For liquid capacity
                     double fuelVolume = -1;
                     double[] fuelRatios = new double[9];
-                    double battWatts = 0;
 
                     // The defaults stand when a property line is missing. The engine counts as
                     // piston, and -1 marks a minimum N1 or N2 that was not found.
