@@ -131,11 +131,11 @@ static class SimStandIn
                 Approach();
                 return;
             case "traffic":
-                List<string[]> near = Traffic.Where(ai => Distance(D(ai[4]), D(ai[5])) * 1852 <= D(f[1])).ToList();
+                List<string[]> near = Traffic.Where(ai => Distance(Number(ai[4]), Number(ai[5])) * 1852 <= Number(f[1])).ToList();
                 for (int i = 0; i < near.Count; i++)
                 {
                     string[] ai = near[i];
-                    Send("ai", i + 1, near.Count, ai[0], ai[1], ai[2], ai[3], ai[4], ai[5], ai[6], ai[7], Mod(D(ai[7]) - MagneticVariation), ai[8], ai[8], 0, Ground());
+                    Send("ai", i + 1, near.Count, ai[0], ai[1], ai[2], ai[3], ai[4], ai[5], ai[6], ai[7], Mod(Number(ai[7]) - MagneticVariation), ai[8], ai[8], 0, Ground());
                 }
                 return;
             case "ground":
@@ -161,14 +161,14 @@ static class SimStandIn
             case "gear": Gear = f[1] == "1"; break;
             case "brake": Brake = f[1] == "1"; break;
             case "place":
-                Lat = D(f[1]); Lon = D(f[2]); Alt = D(f[3]); Pitch = D(f[4]); Roll = D(f[5]);
-                Heading = Mod(D(f[6]) + (f[7] == "1" ? MagneticVariation : 0)); Speed = D(f[8]); Vs = D(f[9]);
+                Lat = Number(f[1]); Lon = Number(f[2]); Alt = Number(f[3]); Pitch = Number(f[4]); Roll = Number(f[5]);
+                Heading = Mod(Number(f[6]) + (f[7] == "1" ? MagneticVariation : 0)); Speed = Number(f[8]); Vs = Number(f[9]);
                 break;
-            case "altitude": Alt = D(f[1]); break;
-            case "attitude": Pitch = D(f[1]); Roll = D(f[2]); break;
-            case "airspeed": Speed = D(f[1]); break;
-            case "heading": Heading = Mod(D(f[1]) + (f[2] == "1" ? MagneticVariation : 0)); break;
-            case "velocity": Speed = D(f[1]) / 1.68781; break;
+            case "altitude": Alt = Number(f[1]); break;
+            case "attitude": Pitch = Number(f[1]); Roll = Number(f[2]); break;
+            case "airspeed": Speed = Number(f[1]); break;
+            case "heading": Heading = Mod(Number(f[1]) + (f[2] == "1" ? MagneticVariation : 0)); break;
+            case "velocity": Speed = Number(f[1]) / 1.68781; break;
             case "nav1": Nav1 = int.Parse(f[1]); break;
             case "weather": LogWeather(Convert.FromBase64String(f[1])); break;
             case "time":
@@ -185,11 +185,11 @@ static class SimStandIn
                     Failures[entry.Substring(0, entry.LastIndexOf('='))] = int.Parse(entry.Substring(entry.LastIndexOf('=') + 1));
                 break;
             case "fuel":
-                double[] fuel = f[1].Split(',').Select(D).ToArray();
+                double[] fuel = f[1].Split(',').Select(Number).ToArray();
                 for (int i = 0; i < Tanks.Length; i++)
                     Tanks[i] = fuel[i];
                 break;
-            case "battery": Battery = D(f[1]); break;
+            case "battery": Battery = Number(f[1]); break;
             case "refuel": Tanks = (double[])Capacity.Clone(); break;
             case "recharge": Battery = BatteryMax; break;
             case "starter": Starter = f[1] == "1"; break;
@@ -304,8 +304,8 @@ static class SimStandIn
     // The ILS on NAV1's frequency nearest the aircraft, within its range.
     static void Approach()
     {
-        string[] loc = Navaids.Where(n => n[0] == "4" && int.Parse(n[4]) == Nav1 && Distance(D(n[1]), D(n[2])) <= D(n[5]))
-            .OrderBy(n => Distance(D(n[1]), D(n[2]))).FirstOrDefault();
+        string[] loc = Navaids.Where(n => n[0] == "4" && int.Parse(n[4]) == Nav1 && Distance(Number(n[1]), Number(n[2])) <= Number(n[5]))
+            .OrderBy(n => Distance(Number(n[1]), Number(n[2]))).FirstOrDefault();
         if (loc == null)
         {
             Send("approach", "", Nav1, 0, 0, 0, 0, 0, 0, 0, 0, 0);
@@ -315,14 +315,14 @@ static class SimStandIn
         if (gs == null)
             Send("approach", loc[7], Nav1, 1, 0, 0, loc[6], loc[1], loc[2], 0, 0, 0);
         else
-            Send("approach", loc[7], Nav1, 1, 1, Math.Floor(D(gs[6]) / 1000) / 100, loc[6], loc[1], loc[2], gs[1], gs[2], gs[3]);
+            Send("approach", loc[7], Nav1, 1, 1, Math.Floor(Number(gs[6]) / 1000) / 100, loc[6], loc[1], loc[2], gs[1], gs[2], gs[3]);
     }
 
     // Terrain: the elevation of the nearest glide slope within 30 NM, else sea level.
     static double Ground()
     {
-        string[] nearest = Navaids.Where(n => n[0] == "6").OrderBy(n => Distance(D(n[1]), D(n[2]))).FirstOrDefault();
-        return nearest != null && Distance(D(nearest[1]), D(nearest[2])) <= 30 ? D(nearest[3]) : 0;
+        string[] nearest = Navaids.Where(n => n[0] == "6").OrderBy(n => Distance(Number(n[1]), Number(n[2]))).FirstOrDefault();
+        return nearest != null && Distance(Number(nearest[1]), Number(nearest[2])) <= 30 ? Number(nearest[3]) : 0;
     }
 
     static double Distance(double lat, double lon)
@@ -354,13 +354,13 @@ static class SimStandIn
             if (p[1].StartsWith("_engn/") && p[1].EndsWith("/_type"))
                 Engines = Math.Max(Engines, int.Parse(p[1].Split('/')[1]) + 1);
             else if (p[1].StartsWith("acf/_tank_rat/"))
-                ratios.Add(D(p[2]));
-            else if (p[1] == "acf/_m_fuel_max_tot") total = D(p[2]);
-            else if (p[1] == "acf/_min_n1") minN1 = D(p[2]);
-            else if (p[1] == "acf/_min_n2") minN2 = D(p[2]);
-            else if (p[1] == "acf/_battery_watt_hr_max") BatteryMax = D(p[2]);
-            else if (p[1] == "acf/_Vso") Vs0 = D(p[2]);
-            else if (p[1] == "acf/_Vs") Vs1 = D(p[2]);
+                ratios.Add(Number(p[2]));
+            else if (p[1] == "acf/_m_fuel_max_tot") total = Number(p[2]);
+            else if (p[1] == "acf/_min_n1") minN1 = Number(p[2]);
+            else if (p[1] == "acf/_min_n2") minN2 = Number(p[2]);
+            else if (p[1] == "acf/_battery_watt_hr_max") BatteryMax = Number(p[2]);
+            else if (p[1] == "acf/_Vso") Vs0 = Number(p[2]);
+            else if (p[1] == "acf/_Vs") Vs1 = Number(p[2]);
         }
         Capacity = ratios.Select(ratio => ratio * total).ToArray();
         double[] starts = new[] { minN1, minN2 }.Where(n => n > 0).ToArray();
@@ -395,11 +395,11 @@ static class SimStandIn
     {
         Dictionary<string, string> values = File.ReadAllLines(file).ToDictionary(l => l.Substring(0, l.IndexOf('=')), l => l.Substring(l.IndexOf('=') + 1));
         LoadAircraft(values["aircraft"]);
-        double[] position = values["position"].Split(',').Select(D).ToArray();
+        double[] position = values["position"].Split(',').Select(Number).ToArray();
         Lat = position[0]; Lon = position[1]; Alt = position[2]; Heading = position[3]; Pitch = position[4]; Roll = position[5]; Speed = position[6]; Vs = position[7];
-        Tanks = values["tanks"].Split(',').Select(D).ToArray();
-        Battery = D(values["battery"]);
-        Zulu = D(values["time"].Split(',')[0]);
+        Tanks = values["tanks"].Split(',').Select(Number).ToArray();
+        Battery = Number(values["battery"]);
+        Zulu = Number(values["time"].Split(',')[0]);
         ZuluDay = int.Parse(values["time"].Split(',')[1]);
         Nav1 = int.Parse(values["nav1"]);
         string failures;
@@ -447,7 +447,7 @@ static class SimStandIn
         return string.Join(",", values.Select(value => value.ToString(Inv)));
     }
 
-    static double D(string text)
+    static double Number(string text)
     {
         return double.Parse(text, Inv);
     }
